@@ -1,9 +1,13 @@
+using System;
+using System.Globalization;
+using System.Linq;
 using Lannoro.Canvas;
 using Xunit;
+using static Lannoro.Tests.Job;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issue 2: the plug-in loads; BBox2Pt, ConvertCRS and AttrQuery as the host solves them.</summary>
+    /// <summary>The plug-in loads; BBox2Pt, ConvertCRS and AttrQuery as the host solves them.</summary>
     public class GisCoreTests
     {
         [Fact]
@@ -35,8 +39,19 @@ namespace Lannoro.Tests
             var back = Host.Run("ConvertCRS", "Pt=652300,6861300,35", "From=2154", "To=32631");
             Assert.Matches(@"4\d{5}\.\d+,54\d{5}\.\d+,35", back);
             Assert.Contains("Message: 2154 → 32631", back);
-            var merc = Host.Run("ConvertCRS", "B=600000,2400000,601000,2401000", "From=27572", "To=3857");
-            Assert.Matches(@"BBox \(B\): 1 item\s+\d+\.\d+,\d+\.\d+,\d+\.\d+,\d+\.\d+", merc);
+
+            // Against PROJ 9.1 (cs2cs), to within a metre (1e-5 degree): Web Mercator is spherical, NTF is shifted to WGS 84.
+            void Near(string input, string from, string to, double tolerance, params double[] expected)
+            {
+                var text = Host.Run("ConvertCRS", input, "From=" + from, "To=" + to);
+                var got = Items(text, input.StartsWith("B=") ? "BBox" : "Points")[0].Split(',').Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                for (int i = 0; i < expected.Length; i++) Assert.True(Math.Abs(got[i] - expected[i]) < tolerance, text);
+            }
+            Near("Pt=651000,6862000,0", "2154", "3857", 1, 259617.500, 6250492.081);
+            Near("Pt=2.2945,48.8584,35", "4326", "3857", 1, 255422.572, 6250868.901, 35);
+            Near("Pt=259617.500,6250492.081,0", "3857", "2154", 1, 651000, 6862000);
+            Near("B=2.29,48.85,2.31,48.87", "4326", "27572", 1, 596585.078, 2427961.783, 598054.454, 2430187.814);
+            Near("Pt=596916.023,2428896.926,0", "27572", "4326", 1e-5, 2.2945, 48.8584);
         }
 
         [Fact]

@@ -324,7 +324,7 @@ namespace Lannoro.GIS
             [3857] = "PROJCS[\"WGS 84 / Pseudo-Mercator\",\r\n" +
 "GEOGCS[\"WGS 84\",DATUM[\"WGS_1984\",SPHEROID[\"WGS 84\",6378137,298.257223563]],\r\n" +
 "PRIMEM[\"Greenwich\",0],UNIT[\"degree\",0.0174532925199433]],\r\n" +
-"PROJECTION[\"Mercator_1SP\"],\r\n" +
+"PROJECTION[\"Pseudo-Mercator\"],\r\n" +
 "PARAMETER[\"central_meridian\",0],PARAMETER[\"scale_factor\",1],\r\n" +
 "PARAMETER[\"false_easting\",0],PARAMETER[\"false_northing\",0],\r\n" +
 "UNIT[\"metre\",1],AUTHORITY[\"EPSG\",\"3857\"]]",
@@ -347,20 +347,22 @@ namespace Lannoro.GIS
 "PARAMETER[\"false_easting\",500000],PARAMETER[\"false_northing\",0],\r\n" +
 "UNIT[\"metre\",1],AUTHORITY[\"EPSG\",\"32632\"]]",
 
+            // The NTF zones count longitude from Greenwich, with Paris (2.5969213 grads) as central meridian: ProjNET
+            // shifts back to WGS 84 in a frame turned by any other prime meridian.
             [27571] = "PROJCS[\"NTF (Paris) / Lambert zone I\",\r\n" +
-"GEOGCS[\"NTF (Paris)\",DATUM[\"Nouvelle_Triangulation_Francaise_Paris\",SPHEROID[\"Clarke 1880 (IGN)\",6378249.2,293.466021294]],\r\n" +
-"PRIMEM[\"Paris\",2.33722917],UNIT[\"grad\",0.01570796326794897]],\r\n" +
+"GEOGCS[\"NTF (Paris)\",DATUM[\"Nouvelle_Triangulation_Francaise_Paris\",SPHEROID[\"Clarke 1880 (IGN)\",6378249.2,293.466021294],TOWGS84[-168,-60,320,0,0,0,0]],\r\n" +
+"PRIMEM[\"Greenwich\",0],UNIT[\"grad\",0.01570796326794897]],\r\n" +
 "PROJECTION[\"Lambert_Conformal_Conic_1SP\"],\r\n" +
-"PARAMETER[\"latitude_of_origin\",55],PARAMETER[\"central_meridian\",0],\r\n" +
+"PARAMETER[\"latitude_of_origin\",55],PARAMETER[\"central_meridian\",2.5969213],\r\n" +
 "PARAMETER[\"scale_factor\",0.999877341],\r\n" +
 "PARAMETER[\"false_easting\",600000],PARAMETER[\"false_northing\",1200000],\r\n" +
 "UNIT[\"metre\",1],AUTHORITY[\"EPSG\",\"27571\"]]",
 
             [27572] = "PROJCS[\"NTF (Paris) / Lambert zone II\",\r\n" +
-"GEOGCS[\"NTF (Paris)\",DATUM[\"Nouvelle_Triangulation_Francaise_Paris\",SPHEROID[\"Clarke 1880 (IGN)\",6378249.2,293.466021294]],\r\n" +
-"PRIMEM[\"Paris\",2.33722917],UNIT[\"grad\",0.01570796326794897]],\r\n" +
+"GEOGCS[\"NTF (Paris)\",DATUM[\"Nouvelle_Triangulation_Francaise_Paris\",SPHEROID[\"Clarke 1880 (IGN)\",6378249.2,293.466021294],TOWGS84[-168,-60,320,0,0,0,0]],\r\n" +
+"PRIMEM[\"Greenwich\",0],UNIT[\"grad\",0.01570796326794897]],\r\n" +
 "PROJECTION[\"Lambert_Conformal_Conic_1SP\"],\r\n" +
-"PARAMETER[\"latitude_of_origin\",52],PARAMETER[\"central_meridian\",0],\r\n" +
+"PARAMETER[\"latitude_of_origin\",52],PARAMETER[\"central_meridian\",2.5969213],\r\n" +
 "PARAMETER[\"scale_factor\",0.99987742],\r\n" +
 "PARAMETER[\"false_easting\",600000],PARAMETER[\"false_northing\",2200000],\r\n" +
 "UNIT[\"metre\",1],AUTHORITY[\"EPSG\",\"27572\"]]",
