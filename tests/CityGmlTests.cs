@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issue 5: ImportCityGML reads OBJ groups and CityGML features, terrain and textures; Bake with Textures.</summary>
+    /// <summary>ImportCityGML reads OBJ groups and CityGML features, terrain and textures; Bake with Textures.</summary>
     public class CityGmlTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "lannoro-citygml-" + Guid.NewGuid().ToString("N"));

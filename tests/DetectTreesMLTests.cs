@@ -13,26 +13,26 @@ using static Lannoro.Tests.Job;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issue 9: DetectTreesML runs the tiny test model (tests/data/tree_yolo.onnx) over an image of green discs.</summary>
+    /// <summary>DetectTreesML runs the tiny test model (tests/data/tree_yolo.onnx) over an image of green discs.</summary>
     public class DetectTreesMLTests
     {
         // The plug-in is Lannoro.gha, which Mono does not probe for: the tests that name its types get the one the host loads.
         static readonly string Model = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "tree_yolo.onnx");
 
-        // 256 x 256 px at 0.5 m over a Lambert-93 bbox; discs (pixel x, y, radius) on brown ground.
-        const string BBox = "650000,6860000,650128,6860128";
-        static readonly double[][] Discs = { new double[] { 64, 72, 48 }, new double[] { 190, 60, 10 }, new double[] { 170, 190, 12 } };
+        // 400 x 300 px at 1 m over a Lambert-93 bbox; discs (pixel x, y, radius) on grey ground, the smallest 18 px across.
+        const string BBox = "651400,6861800,651800,6862100";
+        static readonly double[][] Discs = { new double[] { 80, 60, 12 }, new double[] { 300, 200, 16 }, new double[] { 200, 150, 9 } };
 
         static string Image()
         {
             var dir = Path.Combine(Path.GetTempPath(), "lannoro-ml-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var path = Path.Combine(dir, "ortho.png");
-            using (var bm = new Bitmap(256, 256))
+            using (var bm = new Bitmap(400, 300))
             using (var g = Graphics.FromImage(bm))
             using (var green = new SolidBrush(Color.FromArgb(40, 140, 40)))
             {
-                g.Clear(Color.FromArgb(150, 130, 100));
+                g.Clear(Color.FromArgb(128, 128, 128));
                 foreach (var d in Discs) g.FillEllipse(green, (float)(d[0] - d[2]), (float)(d[1] - d[2]), (float)(2 * d[2]), (float)(2 * d[2]));
                 bm.Save(path, ImageFormat.Png);
             }
@@ -58,11 +58,12 @@ namespace Lannoro.Tests
             Assert.All(Items(text, "Confidence").Select(s => Numbers(s)[0]), c => Assert.InRange(c, 0.25, 1));
             Assert.Equal(new[] { "3" }, Items(text, "Count"));
             Assert.Contains("DetectTreesML: 3 trees in", text);
-            Assert.Contains("image 256x256 px in 1 tile(s)", text);
+            // Tiles of the model's 128 px input, overlapping by a quarter: 4 across, 3 down.
+            Assert.Contains("image 400x300 px in 12 tile(s)", text);
             foreach (var d in Discs)
             {
                 // Relative to the bbox's lower-left corner (no Origin given); rows grow downward, Y upward.
-                double x = d[0] * 0.5, y = (256 - d[1]) * 0.5, r = d[2] * 0.5;
+                double x = d[0], y = 300 - d[1], r = d[2];
                 int i = centres.FindIndex(c => Math.Abs(c[0] - x) < 3 && Math.Abs(c[1] - y) < 3 && c[2] == 0);
                 Assert.True(i >= 0, $"no tree near {x},{y}:\n{text}");
                 Assert.InRange(areas[i], 0.7 * Math.PI * r * r, 1.6 * Math.PI * r * r);
@@ -71,7 +72,7 @@ namespace Lannoro.Tests
                 Assert.Equal(areas[i], length * length / (4 * Math.PI), areas[i] * 0.01);
             }
 
-            var origin = Items(Run(image, "O=650032,6860092"), "TreeCenters").Select(Numbers).ToList();
+            var origin = Items(Run(image, "O=651700,6861900"), "TreeCenters").Select(Numbers).ToList();
             Assert.Contains(origin, c => Math.Abs(c[0]) < 3 && Math.Abs(c[1]) < 3);
         }
 
@@ -79,10 +80,10 @@ namespace Lannoro.Tests
         public void DetectTreesML_HigherConfidenceKeepsFewer_ErrorsAndRunFalse()
         {
             var image = Image();
-            var strong = Run(image, "Conf=0.8");
+            var strong = Run(image, "Conf=0.945");
             Assert.Contains("Message: 1 trees", strong);
             var big = Numbers(Assert.Single(Items(strong, "TreeCenters")));
-            Assert.True(Math.Abs(big[0] - 32) < 3 && Math.Abs(big[1] - 92) < 3, strong);
+            Assert.True(Math.Abs(big[0] - 300) < 3 && Math.Abs(big[1] - 100) < 3, strong);
             Assert.Contains("Message: 0 trees", Run(image, "Conf=0.99"));
 
             Assert.Contains("Error: Image not found.", Run(image + ".missing"));

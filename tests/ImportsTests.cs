@@ -15,7 +15,7 @@ using static Lannoro.Tests.Job;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issues 5 and 7: ImportSHP and ImportOSM on local files (inputs written here) and online
+    /// <summary>ImportSHP and ImportOSM on local files (inputs written here) and online
     /// (stubs/GeoServices through tests/LocalServices.cs), and AttrQuery wired after them.</summary>
     public class ImportsTests : IDisposable
     {

@@ -7,7 +7,7 @@ using static Lannoro.Tests.Job;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issues 6 and 7: ImportLidar on local LAS files written here, and on IGN LiDAR HD tiles
+    /// <summary>ImportLidar on local LAS files written here, and on IGN LiDAR HD tiles
     /// downloaded from the local services.</summary>
     public class LidarTests : IDisposable
     {

@@ -13,7 +13,7 @@ using static Lannoro.Tests.Job;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issue 7: ImportOrtho and ImportCityTrees against stubs/GeoServices (tests/LocalServices.cs).</summary>
+    /// <summary>ImportOrtho and ImportCityTrees against stubs/GeoServices (tests/LocalServices.cs).</summary>
     public class OrthoTreesTests : IDisposable
     {
         private const string Box = "BBox=651400,6861800,651900,6862200";
@@ -100,6 +100,8 @@ namespace Lannoro.Tests
         [Fact]
         public void ImportCityTrees_ResolvesIdsWithDimensionsAndCache()
         {
+            // An earlier run's cache of this BBox goes first, so that this run downloads.
+            File.Delete(Path.Combine(Lannoro.Shared.WorkDir.CityTrees, "paris_651400_6861800_651950_6862200.geojson"));
             var host = Solve("ImportCityTrees", "Run=true", "BBox=651400,6861800,651950,6862200").host;
             string info = (string)Out(host, "I").Single();
             Assert.Contains("Paris: 18 trees (19 in L93 bbox", info);
@@ -125,6 +127,22 @@ namespace Lannoro.Tests
             string cache = info.Split('\n').Single(l => l.StartsWith("Cache: ")).Substring(7);
             Assert.Equal("paris_651400_6861800_651950_6862200.geojson", Path.GetFileName(cache));
             Assert.Contains("\"genre\":\"Koelreuteria\"", File.ReadAllText(cache));
+
+            // With the Paris service down the same BBox is read back from the cache; a BBox never downloaded fails.
+            LocalServices.Server.Down["opendata.paris.fr"] = true;
+            try
+            {
+                var again = Solve("ImportCityTrees", "Run=true", "BBox=651400,6861800,651950,6862200").host;
+                Assert.Equal(18, (int)Out(again, "N").Single());
+                Assert.Contains("Cache: reused " + cache, (string)Out(again, "I").Single());
+                var fresh = Run("ImportCityTrees", "Run=true", "BBox=651400,6861800,651960,6862200");
+                Assert.Contains("Message: ERROR", fresh);
+                Assert.Contains("Warning: HTTP 429", fresh);
+            }
+            finally
+            {
+                LocalServices.Server.Down.TryRemove("opendata.paris.fr", out _);
+            }
         }
 
         [Fact]

@@ -16,7 +16,7 @@ using static Lannoro.Tests.Job;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issue 3: the plant database, PlantQuery, PlantFilter, PlantGeometry, InsertPlantBlocks and Biomass.</summary>
+    /// <summary>the plant database, PlantQuery, PlantFilter, PlantGeometry, InsertPlantBlocks and Biomass.</summary>
     public class PlantsTests
     {
         private static double Number(string text, string output) => double.Parse(Items(text, output)[0], CultureInfo.InvariantCulture);

@@ -11,7 +11,7 @@ using static Lannoro.Tests.Job;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issue 4: DelaunayMeshPlus and DetectPlants as the host solves them, on points made here.</summary>
+    /// <summary>DelaunayMeshPlus and DetectPlants as the host solves them, on points made here.</summary>
     public class TerrainTests
     {
         static uint seed;

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Lannoro.Tests
 {
-    /// <summary>Issue 8: Google3DTiles and StreetView on the local services; the meshopt decoder.</summary>
+    /// <summary>Google3DTiles and StreetView on the local services; the meshopt decoder.</summary>
     public class TilesTests
     {
         const string Around = "BBox=48.853,2.346,48.860,2.358";

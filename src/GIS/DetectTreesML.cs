@@ -127,7 +127,7 @@ namespace Lannoro.GIS
                 if (ParseHelper.TryParseOrigin(originText, out double ox, out double oy)) { originX = ox; originY = oy; }
                 sb.Add($"Origin: ({originX},{originY})");
 
-                // Run inference on full image
+                // Run inference over the whole image, in tiles of the model's input size
                 var allDet = YoloInference.Detect(imagePath, modelPath, confThresh, 0.45, -1, sb);
 
                 // Convert to world coords

@@ -281,8 +281,6 @@ namespace Lannoro.GIS
                     latMin, lonMin, latMax, lonMax, refineClause);
                 dbg.Add($"GET {url}");
 
-                string json = Http.GetString(url);
-
                 // Bounds are rounded to whole metres (F0). Requests whose bboxes differ by less
                 // than half a metre therefore write to the same file name. A genus filter adds a
                 // suffix, so filtered and unfiltered downloads are stored apart.
@@ -292,9 +290,13 @@ namespace Lannoro.GIS
                 // The genus text comes from the user and can hold path-invalid characters.
                 // Sanitizing it keeps Path.Combine and the file write from failing.
                 string cachePath = Path.Combine(WorkDir.CityTrees, SanitizeFileName(cacheFile));
+                // A cached file is reused as ImportLidar reuses its tiles; a zero-length one counts
+                // as absent and is downloaded again.
+                bool cached = File.Exists(cachePath) && new FileInfo(cachePath).Length > 0;
+                string json = cached ? File.ReadAllText(cachePath) : Http.GetString(url);
                 // A failed cache write is ignored so that parsing still goes ahead with the
                 // downloaded text.
-                try { File.WriteAllText(cachePath, json); } catch { }
+                if (!cached) try { File.WriteAllText(cachePath, json); } catch { }
 
                 var root = JObject.Parse(json);
                 var features = root["features"] as JArray;
@@ -398,7 +400,7 @@ namespace Lannoro.GIS
                     dbg.Add($"PlantDB resolution: {exactMatches} exact, {genusMatches} genus-fallback, " +
                             $"{unresolved} dropped (genus not in PlantDB)");
                 dbg.Add($"License: {profile.License}");
-                dbg.Add($"Cache: {cachePath}");
+                dbg.Add($"Cache: {(cached ? "reused " : "")}{cachePath}");
             }
             catch (Exception ex)
             {

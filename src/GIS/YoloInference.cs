@@ -33,10 +33,11 @@ namespace Lannoro.GIS
                 // Dynamic dimensions read as -1; 640 is the size YOLO models are usually exported at.
                 int inH = dims.Length == 4 && dims[2] > 0 ? dims[2] : 640, inW = dims.Length == 4 && dims[3] > 0 ? dims[3] : 640;
 
-                // Without a tile size the whole image is one tile.
-                var xs = tileSize > 0 ? TileStarts(image.Width, tileSize) : new List<int> { 0 };
-                var ys = tileSize > 0 ? TileStarts(image.Height, tileSize) : new List<int> { 0 };
-                int tw = tileSize > 0 ? Math.Min(tileSize, image.Width) : image.Width, th = tileSize > 0 ? Math.Min(tileSize, image.Height) : image.Height;
+                // Without a tile size the tiles are the model's input size, so pixels go in unscaled.
+                int tsx = tileSize > 0 ? tileSize : inW, tsy = tileSize > 0 ? tileSize : inH;
+                var xs = TileStarts(image.Width, tsx);
+                var ys = TileStarts(image.Height, tsy);
+                int tw = Math.Min(tsx, image.Width), th = Math.Min(tsy, image.Height);
                 var px = Pixels(image, out int stride);
                 var all = new List<Detection>();
                 for (int j = 0; j < ys.Count; j++)
