@@ -162,6 +162,11 @@ namespace Lannoro.Tests
             Assert.Matches(@"bbox 19\.(8|79999\d*),-0\.2\d*,0 to 20\.2\d*,0\.2\d*,4\.5", Items(text, "Trunk")[2]);
             Assert.Matches(@"bbox 18\.2[56]\d*,-1\.74\d*,4\.5 to 21\.74\d*,1\.74\d*,15", Items(text, "Crown")[2]);
             Assert.Equal(new[] { "95,140,65", "130,160,80", "40,80,40" }, Items(text, "Color"));
+
+            // A plant with no height and a conical crown with no spread have no brep to mesh: empty parts, no failure.
+            var flat = Host.Run("PlantGeometry", "P=0,0,0;10,0,0", "LF=tree", "H=0;10", "Cr=4;0", "CS=columnar;conical");
+            Assert.Contains("Message: 2 plants", flat);
+            Assert.Equal(2, Items(flat, "Combined").Length);
         }
 
         [Fact]

@@ -254,6 +254,13 @@ namespace Lannoro.Tests
             Assert.Contains("Message: 3 trees • 4 shrubs", Solve(Run("ME=30", "MA=0.1")).text);
             // Everything at 3 m or more counted as a tree when the threshold drops.
             Assert.Contains("Message: 3 trees • 0 shrubs", Solve(Run("MH=3")).text);
+
+            // A 1 m patch 1.5 m east of the first tree's crown, cut off from it by ground, is within the
+            // tree's search radius, so no crown claims it: its 16 points go to RejectedVeg.
+            var patch = Write("veg-patch.txt", File.ReadAllLines(MakeVeg("veg.txt", false))
+                .Concat(Enumerable.Range(0, 16).Select(k => P(14.3 + 0.2 * (k % 4), 9.7 + 0.2 * (k / 4), G(14.3 + 0.2 * (k % 4), 9.7 + 0.2 * (k / 4)) + 1))));
+            var (_, withPatch) = Solve("DlnM+", "Points=@" + Ground, "then", "DetectPlants", "DTM=@DlnM+.Mesh", "Veg=@" + patch, "CS=0.5");
+            Assert.Equal(Noise + 16, Out<Point3d>(withPatch, 1, 8).Count);
         }
 
         [Fact]

@@ -605,9 +605,9 @@ namespace Lannoro.GIS
                     int col = Math.Max(0, Math.Min(gridW - 1, (int)((p.X - minX) / cellSize)));
                     int row = Math.Max(0, Math.Min(gridH - 1, (int)((p.Y - minY) / cellSize)));
                     // A point takes its cell's label, and -1 means unclaimed. Unclaimed
-                    // above-MinHeight points are never added to RejectedVeg, so they are absent
-                    // from every output.
+                    // above-MinHeight points (a patch no crown reached) go to RejectedVeg.
                     pointLabels[i] = labels[row * gridW + col];
+                    if (pointLabels[i] < 0) rejectedForShrub.Add(p);
                 }
             }
 

@@ -339,6 +339,8 @@ namespace Lannoro.GIS
             string originStr = null;
 
             DA.GetData<bool>("Run", ref run);
+            // The bake cache holds only what this solve outputs.
+            _lastBuildings = null;
             // Nothing is set on the outputs when Run is false, so they stay empty for that
             // solution.
             if (!run) { Message = "Run=false"; return; }

@@ -272,8 +272,9 @@ namespace Lannoro.GIS
             // This blocks the worker thread until the response arrives. HTTP and JSON parse errors
             // propagate to the try/catch in Compute.
             var json = JObject.Parse(Client.GetStringAsync(url).GetAwaiter().GetResult());
-            // -1 means the response had no totalFeatures field. It is only used in the debug text.
-            int totalFeatures = json["totalFeatures"]?.Value<int>() ?? -1;
+            // -1 means the response had no numeric totalFeatures field (absent, null or text such as
+            // "unknown"). It is only used in the debug text.
+            int totalFeatures = int.TryParse((string)json["totalFeatures"], out int total) ? total : -1;
             var features = json["features"] as JArray;
             int featureCount = features?.Count ?? 0;
 
@@ -341,8 +342,13 @@ namespace Lannoro.GIS
                     // The whole tile is held in memory before it is written. A failure on one tile
                     // is recorded and the loop moves on, so the result may hold only some of the
                     // tiles.
+                    // It is written aside and moved into place whole, so a parallel task never
+                    // reads a half-written tile; when another task moved its copy in first, that
+                    // one is kept.
                     var bytes = Client.GetByteArrayAsync(url).GetAwaiter().GetResult();
-                    File.WriteAllBytes(localPath, bytes);
+                    var partPath = localPath + "." + Guid.NewGuid().ToString("N") + ".part";
+                    File.WriteAllBytes(partPath, bytes);
+                    try { File.Move(partPath, localPath); } catch (IOException) { File.Delete(partPath); }
                     paths.Add(localPath);
                 }
                 catch (Exception ex)

@@ -286,8 +286,9 @@ namespace Lannoro.GIS
                 // Diagnostics: include totalFeatures in error when features is empty
                 if (features == null || features.Count == 0)
                 {
-                    // totalFeatures is optional in the response; when absent it is reported as 0.
-                    int total = data["totalFeatures"]?.Value<int>() ?? 0;
+                    // totalFeatures is optional in the response; when absent, null or not a number
+                    // it is reported as 0.
+                    int total = int.TryParse((string)data["totalFeatures"], out int count) ? count : 0;
                     result.Errors.Add($"WFS returned 0 features (totalFeatures={total}).\nLayer: {layer}\nURL: {url}");
                     return result;
                 }

@@ -230,12 +230,14 @@ namespace Lannoro.Plants
             Plane plane = new Plane(basePt, Vector3d.ZAxis);
             var circle = new Circle(plane, radius);
             var cyl = new Cylinder(circle, height);
-            // Render cylinder as a closed mesh
-            Mesh[] parts = Mesh.CreateFromBrep(cyl.ToBrep(true, true), new MeshingParameters(0, radius * 0.1) { MinimumEdgeLength = radius * 0.2 });
+            // Render cylinder as a closed mesh. A zero-height cylinder has no brep and gives an
+            // empty mesh.
+            Brep brep = cyl.ToBrep(true, true);
+            Mesh[] parts = brep == null ? null : Mesh.CreateFromBrep(brep, new MeshingParameters(0, radius * 0.1) { MinimumEdgeLength = radius * 0.2 });
             var m = new Mesh();
             // CreateFromBrep can return one mesh per face, so the parts are merged into a single
             // mesh per cylinder.
-            foreach (var p in parts) m.Append(p);
+            if (parts != null) foreach (var p in parts) m.Append(p);
             return m;
         }
 
@@ -281,10 +283,12 @@ namespace Lannoro.Plants
             Plane plane = new Plane(new Point3d(crownBase.X, crownBase.Y, crownBase.Z + crownHeight),
                                      -Vector3d.ZAxis);
             var cone = new Cone(plane, crownHeight, radius);
-            // Single Mesh from cone brep
-            Mesh[] parts = Mesh.CreateFromBrep(cone.ToBrep(true), new MeshingParameters(0, radius * 0.1) { MinimumEdgeLength = radius * 0.15 });
+            // Single Mesh from cone brep; a zero-radius or zero-height cone has none and gives an
+            // empty mesh.
+            Brep brep = cone.ToBrep(true);
+            Mesh[] parts = brep == null ? null : Mesh.CreateFromBrep(brep, new MeshingParameters(0, radius * 0.1) { MinimumEdgeLength = radius * 0.15 });
             var m = new Mesh();
-            foreach (var p in parts) m.Append(p);
+            if (parts != null) foreach (var p in parts) m.Append(p);
             return m;
         }
 
@@ -359,8 +363,8 @@ namespace Lannoro.Plants
             capMesh.Transform(flatten);
             // Combine
             var combinedMesh = new Mesh();
-            var cylParts = Mesh.CreateFromBrep(cylBrep, new MeshingParameters(0, radius * 0.1) { MinimumEdgeLength = radius * 0.15 });
-            foreach (var p in cylParts) combinedMesh.Append(p);
+            var cylParts = cylBrep == null ? null : Mesh.CreateFromBrep(cylBrep, new MeshingParameters(0, radius * 0.1) { MinimumEdgeLength = radius * 0.15 });
+            if (cylParts != null) foreach (var p in cylParts) combinedMesh.Append(p);
             var result = new Mesh();
             result.Append(combinedMesh);
             result.Append(capMesh);

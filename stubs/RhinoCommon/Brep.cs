@@ -189,6 +189,8 @@ namespace Rhino.Geometry
         public Brep ToBrep(bool capBottom, bool capTop)
         {
             double r = BaseCircle.Radius, h = Height;
+            // As in Rhino, an invalid cylinder (no radius or no height) has no brep.
+            if (!(r > 0) || h == 0) return null;
             var plane = BaseCircle.Plane;
             var faces = new List<Surface> { new RevSurface(plane, new Point2d(r, 0), new Point2d(r, h)) };
             if (capBottom) faces.Add(new RevSurface(plane, new Point2d(0, 0), new Point2d(r, 0)));
@@ -207,6 +209,8 @@ namespace Rhino.Geometry
 
         public Brep ToBrep(bool capBottom)
         {
+            // As in Rhino, an invalid cone (no radius or no height) has no brep.
+            if (Radius == 0 || Height == 0) return null;
             var faces = new List<Surface> { new RevSurface(Plane, new Point2d(0, 0), new Point2d(Radius, Height)) };
             if (capBottom) faces.Add(new RevSurface(Plane, new Point2d(Radius, Height), new Point2d(0, Height)));
             return new Brep(faces);
