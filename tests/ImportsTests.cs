@@ -184,6 +184,21 @@ namespace Lannoro.Tests
             var first = Curves(Solve("ImportOSM", "CRS=4326", Wgs, "Origin=2.34,48.85", "File=" + file + ".pbf").host)[0].PointAtStart;
             Assert.True(first.DistanceTo(Point3d.Origin) < 0.05, first.ToString());
 
+            // No BBox: a local file is read whole, the far building too.
+            Assert.Contains("Message: Buildings: 5", Run("ImportOSM", "File=" + file + ".osm"));
+
+            // A multipolygon whose outer ring is split over two member ways, the second running
+            // backwards, gives one closed ring: the same square as way 100.
+            File.WriteAllText(Path.Combine(_dir, "split.osm"), "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<osm version=\"0.6\">"
+                + N(1, 2.340, 48.850) + N(2, 2.341, 48.850) + N(3, 2.341, 48.851) + N(4, 2.340, 48.851)
+                + W(300, "", 1, 2, 3) + W(301, "", 1, 4, 3)
+                + $"<relation id=\"400\"{Meta}><member type=\"way\" ref=\"300\" role=\"outer\"/><member type=\"way\" ref=\"301\" role=\"outer\"/>"
+                + T("type", "multipolygon") + T("landuse", "forest") + "</relation></osm>\n");
+            var split = Solve("ImportOSM", "Cat=3", L93, "File=" + Path.Combine(_dir, "split.osm"));
+            Assert.Matches(@"Message: Vegetation: 1\s+Features \(G\): 1 item\s+curve closed, length 369\.\d+, 5 points\s+Heights", split.text);
+            Assert.Equal(AreaMassProperties.Compute(Curves(Solve("ImportOSM", L93, "File=" + file + ".osm").host)[0]).Area,
+                AreaMassProperties.Compute(Curves(split.host)[0]).Area, 3);
+
             var roads = Run("ImportOSM", "Cat=1", L93, "File=" + file + ".pbf");
             Assert.Matches(@"Message: Roads: 2\s+Features \(G\): 2 items\s+\{0\}\s+curve open, length 551\.\d+, 3 points\s+\{1\}\s+curve closed", roads);
             Assert.Contains("Rue A;B", roads);
@@ -267,6 +282,7 @@ namespace Lannoro.Tests
                     LocalServices.Server.Down.TryRemove(host, out _);
             }
             Assert.Contains("Error: BBox required for Overpass download.", Run("ImportOSM", "Run=true", "BBox=2.332,48.847"));
+            Assert.Contains("Error: BBox required for Overpass download.", Run("ImportOSM", "Run=true"));
         }
     }
 }

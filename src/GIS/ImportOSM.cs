@@ -127,8 +127,9 @@ namespace Lannoro.GIS
                 "For exact alignment with ImportSHP/Lidar/Ortho: keep CRS=L93, wire the same\n" +
                 "L93 SW text (e.g. \"648000,6862000\") to both this and ImportSHP.Origin — 0 drift.",
                 GH_ParamAccess.item);
-            // Optional flags are set by position, so this index and the one below depend on the
+            // Optional flags are set by position, so these indices and the one below depend on the
             // order of the Add calls above.
+            p.Param(3).Optional = true;
             p.Param(4).Optional = true;
             p.AddTextParameter("File", "F",
                 "Path to local .osm or .pbf file.\nIf not provided, downloads from Overpass API.",
@@ -154,7 +155,7 @@ namespace Lannoro.GIS
             bool run = false; int category = 0; int crsCode = 2154;
             string bboxStr = null, originStr = null, localFile = null;
             DA.GetData(0, ref run); DA.GetData(1, ref category); DA.GetData(2, ref crsCode);
-            if (!DA.GetData(3, ref bboxStr)) return;
+            DA.GetData(3, ref bboxStr);
             DA.GetData(4, ref originStr);
             // File is read only when something is wired to it, so an unwired File input keeps
             // localFile null.
@@ -182,12 +183,16 @@ namespace Lannoro.GIS
                 else
                 {
                     minLonWgs = p1; minLatWgs = p2; maxLonWgs = p3; maxLatWgs = p4;
-                    // WGS84 input is converted by projecting only the SW and NE corners. The L93
-                    // box is the rectangle those two points span.
+                    // WGS84 input is converted by projecting all four corners. The L93 box is
+                    // the rectangle that spans them, as parallels are curved in L93.
                     var t = CrsConstants.Wgs84ToL93;
-                    var sw = t.Transform(new double[] { p1, p2 });
-                    var ne = t.Transform(new double[] { p3, p4 });
-                    minXl93 = sw[0]; minYl93 = sw[1]; maxXl93 = ne[0]; maxYl93 = ne[1];
+                    minXl93 = minYl93 = double.MaxValue; maxXl93 = maxYl93 = double.MinValue;
+                    foreach (var c in new[] { new[] { p1, p2 }, new[] { p3, p2 }, new[] { p3, p4 }, new[] { p1, p4 } })
+                    {
+                        var q = t.Transform(c);
+                        minXl93 = Math.Min(minXl93, q[0]); minYl93 = Math.Min(minYl93, q[1]);
+                        maxXl93 = Math.Max(maxXl93, q[0]); maxYl93 = Math.Max(maxYl93, q[1]);
+                    }
                 }
             }
 
@@ -206,7 +211,11 @@ namespace Lannoro.GIS
                 applyOffset = true;
             }
             // Default: if no Origin, use BBox SW as offset (0,0 in local space)
-            else if (hasBBox) { originOffL93X = minXl93; originOffL93Y = minYl93; applyOffset = true; }
+            else if (hasBBox)
+            {
+                var sw = L93 ? new[] { p1, p2 } : CrsConstants.Wgs84ToL93.Transform(new double[] { p1, p2 });
+                originOffL93X = sw[0]; originOffL93Y = sw[1]; applyOffset = true;
+            }
 
             // An existing local file takes precedence over Run. Overpass is contacted only when no
             // usable file is given and Run is true.
@@ -310,20 +319,38 @@ namespace Lannoro.GIS
                             var memberArr = relation.Members;
                             if (memberArr == null || memberArr.Length == 0) continue;
 
-                            // Collect all outer member curves
-                            var outerCurves = new List<Curve>();
+                            // Collect the node lists of all outer member ways
+                            var outerWays = new List<Node[]>();
                             for (int mi = 0; mi < memberArr.Length; mi++)
                             {
                                 var member = memberArr[mi];
                                 if (string.Equals(member.Role, "outer", StringComparison.OrdinalIgnoreCase) &&
-                                    member.Member is CompleteWay outerWay)
+                                    member.Member is CompleteWay outerWay && outerWay.Nodes != null && outerWay.Nodes.Length > 0)
+                                    outerWays.Add(outerWay.Nodes);
+                            }
+                            // An outer ring may be split over several member ways: join them end
+                            // to end at shared end nodes (reversing a way where needed) until the
+                            // ring closes or nothing more connects. Each ring is then processed
+                            // with the relation's tags, so closure follows the relation's
+                            // area-like tags, not the way's. Inner members are ignored, so holes
+                            // are not produced.
+                            var outerCurves = new List<Curve>();
+                            while (outerWays.Count > 0)
+                            {
+                                var ring = new List<Node>(outerWays[0]);
+                                outerWays.RemoveAt(0);
+                                for (int k = 0; k < outerWays.Count && ring[0].Id != ring[ring.Count - 1].Id; )
                                 {
-                                    // Outer ways are processed with the relation's tags. Closure
-                                    // therefore follows the relation's area-like tags, not the
-                                    // way's. Inner members are ignored, so holes are not produced.
-                                    var curves = ProcessWay(outerWay, relation.Tags, transform, hasBBox, minXl93, minYl93, maxXl93, maxYl93, applyOffset, originOffL93X, originOffL93Y);
-                                    if (curves != null) outerCurves.AddRange(curves);
+                                    var next = outerWays[k];
+                                    bool back = next[next.Length - 1].Id == ring[ring.Count - 1].Id;
+                                    if (!back && next[0].Id != ring[ring.Count - 1].Id) { k++; continue; }
+                                    if (back) { next = (Node[])next.Clone(); Array.Reverse(next); }
+                                    for (int j = 1; j < next.Length; j++) ring.Add(next[j]);
+                                    outerWays.RemoveAt(k);
+                                    k = 0;
                                 }
+                                var curves = ProcessWay(new CompleteWay { Nodes = ring.ToArray() }, relation.Tags, transform, hasBBox, minXl93, minYl93, maxXl93, maxYl93, applyOffset, originOffL93X, originOffL93Y);
+                                if (curves != null) outerCurves.AddRange(curves);
                             }
                             if (outerCurves.Count == 0) continue;
 
