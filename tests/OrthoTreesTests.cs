@@ -32,11 +32,14 @@ namespace Lannoro.Tests
         public void ImportOrtho_FlatSurfaceWithImagePreviewed()
         {
             var text = Host.Run("ImportOrtho", "Run=true", Box, "Zoom=18", "Folder=" + m_dir);
-            string image = Path.Combine(m_dir, "ortho_z18.jpg");
+            string image = Path.Combine(m_dir, "ortho_z18_651400_6861800_651900_6862200.jpg");
             Assert.Contains("Tiles: 1, Image: 1000x800", text);
             Assert.Contains("Geometry (G): 1 item\n  brep, bbox 0,0,0 to 500,400,0", text.Replace("\r", ""));
             Assert.Contains("Image (Img): 1 item\n  " + image, text.Replace("\r", ""));
             Assert.Contains("preview: shaded mesh 4 vertices, 1 faces, texture " + image, text);
+            // Another BBox at the same zoom in the same folder writes its own image and leaves this one.
+            Assert.Contains("Image: 400x400", Host.Run("ImportOrtho", "Run=true", "BBox=651400,6861800,651600,6862000", "Zoom=18", "Folder=" + m_dir));
+            Assert.True(File.Exists(Path.Combine(m_dir, "ortho_z18_651400_6861800_651600_6862000.jpg")));
             using (var bmp = new System.Drawing.Bitmap(image)) Assert.Equal(new System.Drawing.Size(1000, 800), bmp.Size);
         }
 
@@ -65,17 +68,35 @@ namespace Lannoro.Tests
             var obj = doc.Objects.Single();
             Assert.IsType<Mesh>(obj.Geometry);
             var material = doc.Materials.Single();
-            Assert.Equal("Ortho_ortho_z17", material.Name);
-            Assert.Equal(Path.Combine(m_dir, "ortho_z17.jpg"), material.GetBitmapTexture().FileName);
+            Assert.Equal("Ortho_ortho_z17_651400_6861800_651900_6862200", material.Name);
+            Assert.Equal(Path.Combine(m_dir, "ortho_z17_651400_6861800_651900_6862200.jpg"), material.GetBitmapTexture().FileName);
             Assert.Equal(ObjectMaterialSource.MaterialFromObject, obj.Attributes.MaterialSource);
             Assert.Equal(material.Name, obj.Attributes.RenderMaterial.Name);
             Assert.Equal(1, doc.RenderMaterials.Count);
-            // The planar mapping on channel 1 spans the baked mesh's extent from its min corner.
-            var mappings = (IDictionary)typeof(RhinoObject).GetField("mappings", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
-            var mapping = (TextureMapping)mappings[1];
+            // The planar mapping on channel 1 spans the BBox in local metres from its min corner.
+            var field = typeof(RhinoObject).GetField("mappings", BindingFlags.NonPublic | BindingFlags.Instance);
+            var mapping = (TextureMapping)((IDictionary)field.GetValue(obj))[1];
             Assert.Equal(new Point3d(400, 800, 30), mapping.Plane.Origin);
             Assert.Equal(new[] { 0.0, 500 }, new[] { mapping.DX.T0, mapping.DX.T1 });
             Assert.Equal(new[] { 0.0, 400 }, new[] { mapping.DY.T0, mapping.DY.T1 });
+
+            // A terrain over part of the BBox bakes with the same mapping, over the BBox, as its UVs.
+            File.WriteAllLines(pts, from x in Enumerable.Range(0, 3) from y in Enumerable.Range(0, 3)
+                select string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", 500 + x * 100, 900 + y * 100, 30 + x));
+            var part = Solve("DlnM+", "Points=@" + pts, "then", "ImportOrtho", "Run=true", "Terrain=@DlnM+.Mesh",
+                Box, "Origin=651000,6861000", "Zoom=17", "Folder=" + m_dir, "Bake=true").host;
+            Assert.Equal(0.2, ((Mesh)Out(part, "G").Single()).TextureCoordinates.Min(t => t.X), 4);
+            mapping = (TextureMapping)((IDictionary)field.GetValue(part.RhinoDocument.Objects.Single()))[1];
+            Assert.Equal(new Point3d(400, 800, 30), mapping.Plane.Origin);
+            Assert.Equal(new[] { 0.0, 500 }, new[] { mapping.DX.T0, mapping.DX.T1 });
+            Assert.Equal(new[] { 0.0, 400 }, new[] { mapping.DY.T0, mapping.DY.T1 });
+
+            // Solved with parallel computing off, the component textures a copy: the upstream mesh keeps no UVs.
+            var ortho = (Grasshopper.Kernel.GH_TaskCapableComponent<Lannoro.GIS.ImportOrtho.OrthoResult>)part.Components[1];
+            ortho.UseTasks = false;
+            ortho.ComputeData();
+            Assert.Equal(9, ((Mesh)Out(part, "G").Single()).TextureCoordinates.Count);
+            Assert.Equal(0, ((Mesh)Out(part, "M", 0).Single()).TextureCoordinates.Count);
         }
 
         [Fact]
@@ -88,7 +109,7 @@ namespace Lannoro.Tests
             // Zoom clamps to 19 (0.25 m a pixel), in the size and the file name.
             var clamped = Host.Run("ImportOrtho", "Run=true", "BBox=651400,6861800,651500,6861850", "Zoom=25", "Folder=" + m_dir);
             Assert.Contains("Image: 400x200", clamped);
-            Assert.True(File.Exists(Path.Combine(m_dir, "ortho_z19.jpg")));
+            Assert.True(File.Exists(Path.Combine(m_dir, "ortho_z19_651400_6861800_651500_6861850.jpg")));
             Assert.Contains("Warning: Computed image size is too small.",
                 Host.Run("ImportOrtho", "Run=true", "BBox=651400,6861800,651400.2,6862200", "Folder=" + m_dir));
             Assert.Contains("Error: Invalid BBox.", Host.Run("ImportOrtho", "Run=true", "BBox=651400,6861800"));

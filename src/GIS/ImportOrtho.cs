@@ -229,10 +229,10 @@ namespace Lannoro.GIS
             }
 
             // If no task result is available, the same computation runs synchronously on this
-            // thread.
+            // thread, on a copy of the mesh so the source mesh keeps its texture coordinates.
             if (!GetSolveResults(DA, out OrthoResult result))
             {
-                result = ComputeOrtho(inputMesh, minX, minY, maxX, maxY,
+                result = ComputeOrtho(inputMesh?.DuplicateMesh(), minX, minY, maxX, maxY,
                     originX, originY, zoom, folder);
             }
 
@@ -288,8 +288,8 @@ namespace Lannoro.GIS
                         // Create material with bitmap texture
                         int matIndex = doc.Materials.Add();
                         Material rhinoMat = doc.Materials[matIndex];
-                        // The material name comes from the image file, so bakes at the same zoom
-                        // produce materials with the same name.
+                        // The material name comes from the image file, so bakes of the same BBox
+                        // at the same zoom produce materials with the same name.
                         rhinoMat.Name = "Ortho_" + Path.GetFileNameWithoutExtension(_imagePath);
                         rhinoMat.DiffuseColor = Color.White;
                         rhinoMat.SetBitmapTexture(_imagePath);
@@ -324,13 +324,13 @@ namespace Lannoro.GIS
                             if (rhinoObj != null)
                             {
                                 var bbox = _bakeGeometry.GetBoundingBox(true);
-                                // The planar mapping spans the geometry's bounding box in X and Y,
-                                // so the image covers the baked object exactly once from its min
-                                // corner.
+                                // The planar mapping spans the BBox in local X and Y, so the image
+                                // lies where the preview UVs put it, whatever the extent of the
+                                // baked object.
                                 var mapping = TextureMapping.CreatePlaneMapping(
-                                    new Plane(bbox.Min, Vector3d.XAxis, Vector3d.YAxis),
-                                    new Interval(0, bbox.Max.X - bbox.Min.X),
-                                    new Interval(0, bbox.Max.Y - bbox.Min.Y),
+                                    new Plane(new Point3d(minX - originX, minY - originY, bbox.Min.Z), Vector3d.XAxis, Vector3d.YAxis),
+                                    new Interval(0, maxX - minX),
+                                    new Interval(0, maxY - minY),
                                     new Interval(0, 1));
                                 // The mapping is set on channel 1, replacing any mapping already
                                 // on that channel for this object.
@@ -405,9 +405,10 @@ namespace Lannoro.GIS
                 if (string.IsNullOrWhiteSpace(folder))
                     folder = WorkDir.Ortho;
                 Directory.CreateDirectory(folder);
-                // The file name depends only on the zoom, so a later run at the same zoom in the
-                // same folder writes to the same path and replaces the earlier image.
-                string imgPath = Path.Combine(folder, $"ortho_z{zoom}.jpg");
+                // The file name depends on the zoom and the BBox, so only a later run of the same
+                // BBox at the same zoom in the same folder replaces the earlier image.
+                string imgPath = Path.Combine(folder, string.Format(CultureInfo.InvariantCulture,
+                    "ortho_z{0}_{1}_{2}_{3}_{4}.jpg", zoom, bboxMinX, bboxMinY, bboxMaxX, bboxMaxY));
 
                 try
                 {

@@ -299,11 +299,14 @@ namespace Grasshopper.Kernel
         protected bool InPreSolve { get; private set; }
         protected List<Task<T>> TaskList { get; } = new List<Task<T>>();
 
+        /// <summary>Grasshopper's Parallel Computing switch: off, no pre-solve pass runs and each solve computes directly.</summary>
+        public bool UseTasks { get; set; } = true;
+
         public override void ComputeData()
         {
             TaskList.Clear();
-            InPreSolve = true;
-            try { base.ComputeData(); }
+            InPreSolve = UseTasks;
+            try { if (UseTasks) base.ComputeData(); }
             finally { InPreSolve = false; }
             m_nextResult = 0;
             try { base.ComputeData(); }
