@@ -38,6 +38,13 @@ namespace Lannoro.Tests
             Assert.InRange(b.Min.X, 39.5, 40.5); Assert.InRange(b.Max.X, 79.5, 80.5);
             Assert.InRange(b.Min.Y, -55.5, -54.5); Assert.InRange(b.Max.Y, -25.5, -24.5);
             Assert.InRange(b.Max.Z - b.Min.Z, 26.9, 27.1);
+            // Its walls' ground corners show the image's bottom row (glTF v 1), which is Rhino's v 0,
+            // their top corners the top row (glTF v 0, Rhino v 1).
+            var bm = meshes.Single(m => m.TextureCoordinates.Count > 0);
+            var ground = Enumerable.Range(0, bm.Vertices.Count).Where(k => bm.Vertices[k].Z < b.Min.Z + 0.1).ToList();
+            Assert.Equal(8, ground.Count);
+            Assert.All(ground, k => Assert.Equal(0f, bm.TextureCoordinates[k].Y));
+            Assert.Contains(Enumerable.Range(0, bm.Vertices.Count), k => bm.Vertices[k].Z > b.Max.Z - 0.1 && bm.TextureCoordinates[k].Y == 1f);
             // Its colours come from the facade image (wall colour at the face corners), saved as PNG.
             Assert.All(meshes.Single(m => m.TextureCoordinates.Count > 0).VertexColors,
                 c => Assert.Equal(Color.FromArgb(214, 196, 160).ToArgb(), c.ToArgb()));
@@ -92,6 +99,17 @@ namespace Lannoro.Tests
                 using (var bmp = new Bitmap(p)) Assert.Equal(new Size(64, 48), bmp.Size);
             }
             Assert.Contains("Error: Invalid WGS84 Max format", Host.Run(Street.Concat(new[] { "WMax=2.4;48.9" }).ToArray()));
+
+            // Two curves solve as two runs into the same folder: each keeps its own images.
+            string curves = Path.GetTempFileName();
+            File.WriteAllLines(curves, new[] { "0,0,0 100,0,0 100,100,0", "0,500,0 300,500,0" });
+            var two = Host.Run(Street.Where(a => !a.StartsWith("Curve=")).Concat(new[] { "Curve=@" + curves, "Run=true", "Count=3", "Size=64x48" }).ToArray());
+            File.Delete(curves);
+            var both = two.Split('\n').Select(l => l.Trim()).Where(l => l.EndsWith(".jpg")).ToList();
+            Assert.Equal(6, both.Count);
+            Assert.Equal(6, both.Distinct().Count());
+            Assert.Equal(paths, both.Take(3));
+            Assert.NotEqual(File.ReadAllBytes(both[0]), File.ReadAllBytes(both[3]));
         }
 
         // ---- meshopt and glTF rules, through the plug-in's internals ----
@@ -155,6 +173,33 @@ namespace Lannoro.Tests
         }
 
         [Fact]
+        public void MeshOpt_OctahedralAndQuaternionFiltersGiveUnitNormalsAndRotations()
+        {
+            // Octahedral: x, y, then 1.0 at the element's bit count, then a passed-through value.
+            // (3, 0) over 7 is (0.6, 0, 0.8); (7, 4) over 7 is its fold into the lower hemisphere.
+            void Oct(int stride, int[] input, int[] want)
+            {
+                var data = stride == 4 ? input.Select(v => (byte)(sbyte)v).ToArray() : input.SelectMany(v => BitConverter.GetBytes((short)v)).ToArray();
+                Decoder.GetMethod("DecodeFilterOct").Invoke(null, new object[] { data, 0, input.Length / 4, stride });
+                var got = Enumerable.Range(0, input.Length).Select(k => stride == 4 ? (sbyte)data[k] : (int)BitConverter.ToInt16(data, k * 2)).ToArray();
+                for (int k = 0; k < want.Length; k++) Assert.InRange(got[k], want[k] - 1, want[k] + 1);
+            }
+            Oct(4, new[] { 0, 0, 127, 9, 127, 127, 127, 0, 3, 0, 7, 5, -3, 0, 7, 0, 7, 4, 7, 0 },
+                new[] { 0, 0, 127, 9, 0, 0, -127, 0, 76, 0, 102, 5, -76, 0, 102, 0, 76, 0, -102, 0 });
+            Oct(8, new[] { 3, 0, 7, 1234, 7, 4, 7, 0, 0, -511, 511, 0 },
+                new[] { 19660, 0, 26214, 1234, 19660, 0, -26214, 0, 0, -32767, 0, 0 });
+
+            // Quaternion: three components scaled by sqrt(2) over 1.0 at the element's bit count,
+            // the fourth word's low 2 bits naming the omitted largest component, which comes first
+            // in the cyclic order.
+            int[] quat = { 0, 0, 0, 32764 | 3, -7, 0, 0, 4 | 1, 0, 7, 0, 4 | 2, 0, 0, -7, 4 | 0 };
+            var q = quat.SelectMany(v => BitConverter.GetBytes((short)v)).ToArray();
+            Decoder.GetMethod("DecodeFilterQuat").Invoke(null, new object[] { q, 0, 4, 8 });
+            int[] wantQ = { 0, 0, 0, 32767, 0, 23170, -23170, 0, 23170, 0, 23170, 0, 23170, 0, 0, -23170 };
+            for (int k = 0; k < wantQ.Length; k++) Assert.InRange(BitConverter.ToInt16(q, k * 2), wantQ[k] - 1, wantQ[k] + 1);
+        }
+
+        [Fact]
         public void Glb_QuantizedPositionsAreScaledByTheirNodeNotNormalized()
         {
             // KHR_mesh_quantization, as gltfpack writes by default: unsigned shorts, not normalized,
@@ -178,7 +223,7 @@ namespace Lannoro.Tests
 
             // ENU at lat 0, lon 0 from the earth's centre: east = y, north = z, up = x.
             var parse = Plugin.GetType("Lannoro.GIS.Google3DTiles").GetMethod("ParseGlb", BindingFlags.NonPublic | BindingFlags.Static);
-            var meshes = (List<Mesh>)parse.Invoke(null, new object[] { glb.ToArray(), null, 0.0, 0.0, 0.0, 0.0, 1.0, 0.0, 1.0, null, 0, null });
+            var meshes = (List<Mesh>)parse.Invoke(null, new object[] { glb.ToArray(), null, 0.0, 0.0, 0.0, 0.0, 1.0, 0.0, 1.0, null, "0", null });
             var box = Assert.Single(meshes).GetBoundingBox(true);
             Assert.Equal(new[] { 0.0, 0, 10, 20, 0, 60 }, new[] { box.Min.X, box.Min.Y, box.Min.Z, box.Max.X, box.Max.Y, box.Max.Z }
                 .Select(v => Math.Round(v, 6) + 0.0));

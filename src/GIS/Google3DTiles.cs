@@ -238,6 +238,9 @@ namespace Lannoro.GIS
             // nested fetches, it does not end the loop.
             const int MAX_NODES = 100000, MAX_GLB = 20000, MAX_JSON = 5000;
             var seenJsonUrls = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            // A hash of what picks the tiles keys the texture names, so runs sharing a folder keep
+            // apart.
+            string runKey = $"{string.Join(",", userBBox)},{minError},{maxDepth}".GetHashCode().ToString("x8");
 
             // Stops once either budget is hit; entries still on the stack are dropped without a
             // message beyond the budget line logged afterwards.
@@ -316,10 +319,14 @@ namespace Lannoro.GIS
                             byte[] glbData = Http.GetBytes(glbUrl);
                             glbCount++;
 
+                            // The tile's paths join the list only with its meshes, once the
+                            // whole GLB has parsed.
+                            var tilePaths = new List<string>();
                             var tileMeshes = ParseGlb(glbData, worldXform,
                                 refX, refY, refZ, sinLat0, cosLat0, sinLon0, cosLon0,
-                                folder, tileCount, texturePaths);
+                                folder, runKey + "_" + tileCount, tilePaths);
                             meshes.AddRange(tileMeshes);
+                            texturePaths.AddRange(tilePaths);
                             tileCount++;
                         }
                         catch (Exception ex)
@@ -625,7 +632,7 @@ namespace Lannoro.GIS
         private static List<Mesh> ParseGlb(byte[] data, double[] tileTransform,
             double refX, double refY, double refZ,
             double sinLat0, double cosLat0, double sinLon0, double cosLon0,
-            string folder, int tileIndex, List<string> texturePaths)
+            string folder, string tileKey, List<string> texturePaths)
         {
             var results = new List<Mesh>();
             if (data == null || data.Length < 12) return results;
@@ -778,9 +785,9 @@ namespace Lannoro.GIS
                         Array.Copy(bin, bo, imgData, 0, bl);
 
                         string ext = mime.Contains("png") ? ".png" : ".jpg";
-                        // Names are keyed by tile and image index, so a rerun into the same folder
-                        // overwrites earlier files.
-                        string fileName = $"tile_{tileIndex}_{ii}{ext}";
+                        // Names are keyed by the run's tile key and the image index, so a rerun
+                        // into the same folder overwrites its own earlier files.
+                        string fileName = $"tile_{tileKey}_{ii}{ext}";
                         string filePath = System.IO.Path.Combine(folder, fileName);
                         System.IO.File.WriteAllBytes(filePath, imgData);
 
@@ -896,11 +903,12 @@ namespace Lannoro.GIS
                             mesh.Vertices.Add(ex, ey, ez);
                         }
 
-                        // TEXCOORD_0
+                        // TEXCOORD_0: glTF's v runs down from the image top, Rhino's up from
+                        // its bottom.
                         if (uvData != null && uvData.Length >= vertCount * 2)
                         {
                             for (int i = 0; i < vertCount; i++)
-                                mesh.TextureCoordinates.Add(uvData[i * 2], uvData[i * 2 + 1]);
+                                mesh.TextureCoordinates.Add(uvData[i * 2], 1f - uvData[i * 2 + 1]);
                         }
 
                         // Vertex colors: texture sampling > COLOR_0 attribute > none

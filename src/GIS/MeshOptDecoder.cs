@@ -434,18 +434,26 @@ namespace Lannoro.GIS
 
         public static void DecodeFilterOct(byte[] data, int offset, int count, int stride)
         {
+            // Each element is x, y in octahedral encoding, the third component holding 1.0 at the
+            // element's own bit count, and a fourth component passed through. The negative
+            // hemisphere is folded back and the vector renormalized to 127 or 32767.
             if (stride == 4)
             {
                 for (int i = 0; i < count; i++)
                 {
                     int p = offset + i * 4;
-                    sbyte x = (sbyte)data[p + 0];
-                    sbyte y = (sbyte)data[p + 1];
+                    float one = (sbyte)data[p + 2];
+                    float x = (sbyte)data[p + 0] / one;
+                    float y = (sbyte)data[p + 1] / one;
+                    float z = 1f - Math.Abs(x) - Math.Abs(y);
+                    float t = Math.Min(z, 0f);
+                    x += x >= 0 ? t : -t;
+                    y += y >= 0 ? t : -t;
+                    float len = (float)Math.Sqrt(x * x + y * y + z * z);
 
-                    sbyte z = (sbyte)(127 - Math.Abs(x) - Math.Abs(y));
-                    sbyte sign = (sbyte)(z >= 0 ? 1 : -1);
-
-                    data[p + 2] = (byte)sign;
+                    data[p + 0] = (byte)(sbyte)Math.Round(x / len * 127f);
+                    data[p + 1] = (byte)(sbyte)Math.Round(y / len * 127f);
+                    data[p + 2] = (byte)(sbyte)Math.Round(z / len * 127f);
                 }
             }
             else if (stride == 8)
@@ -453,13 +461,21 @@ namespace Lannoro.GIS
                 for (int i = 0; i < count; i++)
                 {
                     int p = offset + i * 8;
-                    short x = (short)(data[p + 0] | data[p + 1] << 8);
-                    short y = (short)(data[p + 2] | data[p + 3] << 8);
+                    float one = (short)(data[p + 4] | data[p + 5] << 8);
+                    float x = (short)(data[p + 0] | data[p + 1] << 8) / one;
+                    float y = (short)(data[p + 2] | data[p + 3] << 8) / one;
+                    float z = 1f - Math.Abs(x) - Math.Abs(y);
+                    float t = Math.Min(z, 0f);
+                    x += x >= 0 ? t : -t;
+                    y += y >= 0 ? t : -t;
+                    float len = (float)Math.Sqrt(x * x + y * y + z * z);
 
-                    short z = (short)(32767 - Math.Abs(x) - Math.Abs(y));
-                    short sign = (short)(z < 0 ? -1 : 1);
-
-                    data[p + 4] = (byte)(sign & 0xFF); data[p + 5] = (byte)(sign >> 8);
+                    short sx = (short)Math.Round(x / len * 32767f);
+                    short sy = (short)Math.Round(y / len * 32767f);
+                    short sz = (short)Math.Round(z / len * 32767f);
+                    data[p + 0] = (byte)(sx & 0xFF); data[p + 1] = (byte)(sx >> 8);
+                    data[p + 2] = (byte)(sy & 0xFF); data[p + 3] = (byte)(sy >> 8);
+                    data[p + 4] = (byte)(sz & 0xFF); data[p + 5] = (byte)(sz >> 8);
                 }
             }
         }
@@ -501,23 +517,29 @@ namespace Lannoro.GIS
                 short xx = (short)(data[p + 0] | data[p + 1] << 8);
                 short yy = (short)(data[p + 2] | data[p + 3] << 8);
                 short zz = (short)(data[p + 4] | data[p + 5] << 8);
-                int e11  = ((short)(data[p + 6] | data[p + 7] << 8)) >> 14 & 3;  // top 2 bits, arithmetic shift
+                short ww = (short)(data[p + 6] | data[p + 7] << 8);
+                // The fourth word holds 1.0 at the element's bit count, its low 2 bits replaced by
+                // the index of the omitted largest component; the three stored components are
+                // scaled by sqrt(2).
+                float one = ww | 3;
+                int maxComp = ww & 3;
 
-                float x = xx / 32767f;
-                float y = yy / 32767f;
-                float z = zz / 32767f;
+                float x = xx / one * 0.70710678f;
+                float y = yy / one * 0.70710678f;
+                float z = zz / one * 0.70710678f;
                 float s2 = x * x + y * y + z * z;
                 // Clamping at 0 keeps Sqrt from returning NaN when rounding pushes s2 slightly
                 // above 1.
                 float w  = (float)Math.Sqrt(Math.Max(1f - s2, 0f));
 
                 float qx, qy, qz, qw;
-                // The 2-bit selector picks which slot receives the reconstructed component.
-                switch (e11)
+                // The selector rotates the components cyclically: the reconstructed one goes to
+                // its slot and x, y, z to the slots after it.
+                switch (maxComp)
                 {
                     case 0: qx = w; qy = x; qz = y; qw = z; break;
-                    case 1: qx = x; qy = w; qz = y; qw = z; break;
-                    case 2: qx = x; qy = y; qz = w; qw = z; break;
+                    case 1: qx = z; qy = w; qz = x; qw = y; break;
+                    case 2: qx = y; qy = z; qz = w; qw = x; break;
                     default: qx = x; qy = y; qz = z; qw = w; break;
                 }
 

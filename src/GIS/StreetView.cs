@@ -306,6 +306,9 @@ namespace Lannoro.GIS
             }
 
             int successCount = 0;
+            // A hash of the run's views keys its file names: runs sharing a folder keep apart, and a
+            // rerun of the same views overwrites its own files.
+            string runKey = $"{string.Join(";", data.LatLonList)}|{string.Join(";", data.Headings)}|{size}|{pitch}|{fov}".GetHashCode().ToString("x8");
             // Requests run one at a time, blocking on each. A failure is recorded and the loop
             // continues.
             for (int i = 0; i < data.Points.Count; i++)
@@ -322,9 +325,8 @@ namespace Lannoro.GIS
                     size, lat, lon, heading, pitch, fov, apiKey
                 );
 
-                // Names come from the point index, zero-padded to 4 digits. Existing files with
-                // the same name are overwritten.
-                string imgPath = System.IO.Path.Combine(outputFolder, $"streetview_{i:D4}.jpg");
+                // Names come from the run's key and the point index, zero-padded to 4 digits.
+                string imgPath = System.IO.Path.Combine(outputFolder, $"streetview_{runKey}_{i:D4}.jpg");
 
                 try
                 {
