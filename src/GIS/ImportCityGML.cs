@@ -153,7 +153,7 @@ namespace Lannoro.GIS
             foreach (var p in uniqueTexPaths)
             {
                 // A -1 result is stored as well, so the bake loop tells "load failed" apart from
-                // "never seen" and counts fallbackAlpha.
+                // "never seen" and counts bakedWithoutTexture.
                 int matIdx = BuildMaterial(doc, p, out var miss, out var fail);
                 texPathToMatIdx[p] = matIdx;
                 if (miss) texPreMissing++;
@@ -174,7 +174,7 @@ namespace Lannoro.GIS
             preSw.Restart();
 
             // 4. Bake. Wrap in UndoRecord for one-click Ctrl+Z revert.
-            int baked = 0, fallbackAlpha = 0;
+            int baked = 0, bakedWithoutTexture = 0;
             int bakedSoFar = 0;
             // The undo record is closed in finally, so an exception while adding meshes still
             // leaves the document's undo state consistent.
@@ -196,12 +196,12 @@ namespace Lannoro.GIS
                         }
                         else if (!string.IsNullOrEmpty(tm.TexturePath))
                         {
-                            fallbackAlpha++;
+                            bakedWithoutTexture++;
                         }
                         else if (!string.IsNullOrEmpty(tm.DefaultMaterialName) &&
-                                 defaultColorToMatIdx.TryGetValue(tm.DefaultMaterialName, out int dCol) && dCol >= 0)
+                                 defaultColorToMatIdx.TryGetValue(tm.DefaultMaterialName, out int defaultMatIdx) && defaultMatIdx >= 0)
                         {
-                            attr.MaterialIndex  = dCol;
+                            attr.MaterialIndex  = defaultMatIdx;
                             attr.MaterialSource = ObjectMaterialSource.MaterialFromObject;
                         }
 
@@ -226,16 +226,16 @@ namespace Lannoro.GIS
             allSw.Stop();
 
             // Only materials that were actually created are counted.
-            int chanceWarn = texPathToMatIdx.Count(kv => kv.Value >= 0);
-            int defWarn    = defaultColorToMatIdx.Count(kv => kv.Value >= 0);
+            int textureMaterialCount = texPathToMatIdx.Count(kv => kv.Value >= 0);
+            int defaultMaterialCount = defaultColorToMatIdx.Count(kv => kv.Value >= 0);
 
             Rhino.RhinoApp.WriteLine(
-                $"Lannoro: DONE. Baked {baked} meshes with {chanceWarn} texture + {defWarn} default materials " +
+                $"Lannoro: DONE. Baked {baked} meshes with {textureMaterialCount} texture + {defaultMaterialCount} default materials " +
                 $"to layer 'Lannoro_CityGML' in {allSw.ElapsedMilliseconds}ms " +
                 $"(materials: {matPhaseMs}ms, meshes: {bakePhaseMs}ms)" +
                 (texPreMissing > 0 ? $", {texPreMissing} texture files missing" : "") +
                 (texPreBad     > 0 ? $", {texPreBad} SetBitmapTexture failures" : "") +
-                (fallbackAlpha > 0 ? $", {fallbackAlpha} meshes baked without texture" : "") +
+                (bakedWithoutTexture > 0 ? $", {bakedWithoutTexture} meshes baked without texture" : "") +
                 ".");
             if (firstFailurePath != null)
             {
@@ -762,7 +762,7 @@ namespace Lannoro.GIS
             var result = new ParsedCityGml();
 
             // DtdProcessing=Ignore: no DTD or entity expansion.
-            var rd = new XmlReaderSettings
+            var settings = new XmlReaderSettings
             {
                 IgnoreComments = true,
                 IgnoreWhitespace = true,
@@ -773,7 +773,7 @@ namespace Lannoro.GIS
             int ringsMatched = 0, ringsUnmatched = 0;
             var unmatchedSample = new List<string>();
 
-            using (var reader = XmlReader.Create(path, rd))
+            using (var reader = XmlReader.Create(path, settings))
             {
                 // Stack of (scope, isBridge) per enclosing feature element.
                 // Empty elements are popped at the StartElement site; non-empty
@@ -1198,14 +1198,14 @@ namespace Lannoro.GIS
             var map = new Dictionary<string, RingAppearance>(StringComparer.Ordinal);
             try
             {
-                var rd = new XmlReaderSettings
+                var settings = new XmlReaderSettings
                 {
                     IgnoreComments = true,
                     IgnoreWhitespace = true,
                     IgnoreProcessingInstructions = true,
                     DtdProcessing = DtdProcessing.Ignore
                 };
-                using (var rdr = XmlReader.Create(path, rd))
+                using (var rdr = XmlReader.Create(path, settings))
                 {
                     // Track context as we walk
                     string currentImageUri = null;
@@ -1349,49 +1349,49 @@ namespace Lannoro.GIS
             minX = 0; minY = 0; epsgCode = 0;
             try
             {
-                var rd = new XmlReaderSettings
+                var settings = new XmlReaderSettings
                 {
                     IgnoreComments = true,
                     IgnoreWhitespace = true,
                     IgnoreProcessingInstructions = true,
                     DtdProcessing = DtdProcessing.Ignore
                 };
-                using (var rr = XmlReader.Create(path, rd))
+                using (var reader = XmlReader.Create(path, settings))
                 {
                     bool foundEnv = false;
                     bool foundSrs = false;
                     string crsName = null;
                     string envSrsName = null;
                     int walked = 0;
-                    while (rr.Read())
+                    while (reader.Read())
                     {
                         // The 200-node limit applies only until an Envelope is found; after that
                         // the walk goes on until the lowerCorner or the end of the Envelope.
                         if (++walked > 200 && !foundEnv) break;
                         // Leaving the Envelope without finding a lowerCorner ends the search and
                         // returns false.
-                        if (rr.NodeType != XmlNodeType.Element) { if (rr.NodeType == XmlNodeType.EndElement && rr.LocalName == "Envelope") break; continue; }
-                        string lname = rr.LocalName;
+                        if (reader.NodeType != XmlNodeType.Element) { if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName == "Envelope") break; continue; }
+                        string lname = reader.LocalName;
 
                         // srsName of the first element, as fallback when the
                         // Envelope itself carries none.
                         if (!foundSrs)
                         {
                             foundSrs = true;
-                            crsName = rr.GetAttribute("srsName");
+                            crsName = reader.GetAttribute("srsName");
                         }
 
                         if (lname == "Envelope")
                         {
                             foundEnv = true;
-                            envSrsName = rr.GetAttribute("srsName");
+                            envSrsName = reader.GetAttribute("srsName");
                             continue;
                         }
                         if (!foundEnv) continue;
 
                         if (lname == "lowerCorner")
                         {
-                            string txt = rr.IsEmptyElement ? string.Empty : rr.ReadElementContentAsString();
+                            string txt = reader.IsEmptyElement ? string.Empty : reader.ReadElementContentAsString();
                             var parts = txt.Split(new[] { ' ', '\t', '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                             if (parts.Length >= 2 &&
                                 double.TryParse(parts[0], System.Globalization.NumberStyles.Float,
@@ -1491,14 +1491,14 @@ namespace Lannoro.GIS
             minY = double.PositiveInfinity;
             try
             {
-                var rd = new XmlReaderSettings
+                var settings = new XmlReaderSettings
                 {
                     IgnoreComments = true,
                     IgnoreWhitespace = true,
                     IgnoreProcessingInstructions = true,
                     DtdProcessing = DtdProcessing.Ignore
                 };
-                using (var rdr = XmlReader.Create(path, rd))
+                using (var rdr = XmlReader.Create(path, settings))
                 {
                     // ReadElementContentAsString already moves the reader to
                     // the next node, so the next Read() is skipped after it.
