@@ -575,10 +575,10 @@ namespace Lannoro.GIS
 
             // Prime vertical radius of curvature N at this latitude; z uses N(1−e²) because the
             // ellipsoid is flattened at the poles.
-            double NN = WGS84_A / Math.Sqrt(1.0 - WGS84_E2 * sinLat * sinLat);
-            x = (NN + alt) * cosLat * cosLon;
-            y = (NN + alt) * cosLat * sinLon;
-            z = (NN * (1.0 - WGS84_E2) + alt) * sinLat;
+            double N = WGS84_A / Math.Sqrt(1.0 - WGS84_E2 * sinLat * sinLat);
+            x = (N + alt) * cosLat * cosLon;
+            y = (N + alt) * cosLat * sinLon;
+            z = (N * (1.0 - WGS84_E2) + alt) * sinLat;
         }
 
         private static void EcefToWgs84(double x, double y, double z,
@@ -679,7 +679,7 @@ namespace Lannoro.GIS
             JObject gltf;
             try { gltf = JObject.Parse(jsonStr); }
             catch { return results; }
-            var aArray = gltf["accessors"] as JArray;
+            var accessorArray = gltf["accessors"] as JArray;
             var bvArray = gltf["bufferViews"] as JArray;
             var meshArray = gltf["meshes"] as JArray;
             var nodeArray = gltf["nodes"] as JArray;
@@ -687,7 +687,7 @@ namespace Lannoro.GIS
             var textureArray = gltf["textures"] as JArray;
             var imageArray = gltf["images"] as JArray;
 
-            if (aArray == null || bvArray == null || meshArray == null) return results;
+            if (accessorArray == null || bvArray == null || meshArray == null) return results;
 
             // Decompress meshopt BufferViews
             var decodedBVs = new Dictionary<int, byte[]>();
@@ -831,23 +831,23 @@ namespace Lannoro.GIS
                         // POSITION — required
                         var posToken = attrs["POSITION"];
                         if (posToken == null) continue;
-                        float[] posData = ReadFloatAccessor(aArray, bvArray, bin, decodedBVs, posToken.Value<int>());
+                        float[] posData = ReadFloatAccessor(accessorArray, bvArray, bin, decodedBVs, posToken.Value<int>());
                         if (posData == null || posData.Length < 3) continue;
 
                         // Indices (optional)
                         int[] indices = null;
                         var idxToken = prim["indices"];
                         if (idxToken != null)
-                            indices = ReadIndexAccessor(aArray, bvArray, bin, decodedBVs, idxToken.Value<int>());
+                            indices = ReadIndexAccessor(accessorArray, bvArray, bin, decodedBVs, idxToken.Value<int>());
 
                         // TEXCOORD_0 (optional — texture UV)
                         float[] uvData = null;
                         var uvToken = attrs["TEXCOORD_0"];
                         if (uvToken != null)
-                            uvData = ReadFloatAccessor(aArray, bvArray, bin, decodedBVs, uvToken.Value<int>());
+                            uvData = ReadFloatAccessor(accessorArray, bvArray, bin, decodedBVs, uvToken.Value<int>());
 
                         // COLOR_0 (optional — vertex colors, fallback when no texture)
-                        float[] colorData = ReadColorAccessor(aArray, bvArray, bin, decodedBVs,
+                        float[] colorData = ReadColorAccessor(accessorArray, bvArray, bin, decodedBVs,
                             attrs["COLOR_0"]);
 
                         // ---- Find texture for this primitive ----
@@ -865,8 +865,8 @@ namespace Lannoro.GIS
                                 int texIdx = baseTex?["index"]?.Value<int>() ?? -1;
                                 if (texIdx >= 0 && textureArray != null && texIdx < textureArray.Count)
                                 {
-                                    int srcImgIdx2 = textureArray[texIdx]?["source"]?.Value<int>() ?? -1;
-                                    if (srcImgIdx2 >= 0 && imageCache.TryGetValue(srcImgIdx2, out var cached))
+                                    int srcImgIdx = textureArray[texIdx]?["source"]?.Value<int>() ?? -1;
+                                    if (srcImgIdx >= 0 && imageCache.TryGetValue(srcImgIdx, out var cached))
                                     {
                                         texFile = cached.Path;
                                         texBmp = cached.Bmp;
@@ -1157,16 +1157,16 @@ namespace Lannoro.GIS
             int compType = acc["componentType"]?.Value<int>() ?? 0;
 
             byte[] srcBuf;
-            int bo;
+            int baseOffset;
             if (decodedBVs.TryGetValue(bvIdx, out byte[] decoded))
             {
                 srcBuf = decoded;
-                bo = acc["byteOffset"]?.Value<int>() ?? 0;
+                baseOffset = acc["byteOffset"]?.Value<int>() ?? 0;
             }
             else
             {
                 srcBuf = bin;
-                bo = (bv["byteOffset"]?.Value<int>() ?? 0) +
+                baseOffset = (bv["byteOffset"]?.Value<int>() ?? 0) +
                                    (acc["byteOffset"]?.Value<int>() ?? 0);
             }
             // Index views are assumed tightly packed; byteStride is not read here.
@@ -1175,13 +1175,13 @@ namespace Lannoro.GIS
             switch (compType)
             {
                 case 5121: // UNSIGNED_BYTE
-                    for (int i = 0; i < count; i++) result[i] = srcBuf[bo + i];
+                    for (int i = 0; i < count; i++) result[i] = srcBuf[baseOffset + i];
                     break;
                 case 5123: // UNSIGNED_SHORT
-                    for (int i = 0; i < count; i++) result[i] = BitConverter.ToUInt16(srcBuf, bo + i * 2);
+                    for (int i = 0; i < count; i++) result[i] = BitConverter.ToUInt16(srcBuf, baseOffset + i * 2);
                     break;
                 case 5125: // UNSIGNED_INT
-                    for (int i = 0; i < count; i++) result[i] = (int)BitConverter.ToUInt32(srcBuf, bo + i * 4);
+                    for (int i = 0; i < count; i++) result[i] = (int)BitConverter.ToUInt32(srcBuf, baseOffset + i * 4);
                     break;
                 default: return null;
             }

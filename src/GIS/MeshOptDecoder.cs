@@ -52,18 +52,18 @@ namespace Lannoro.GIS
 
             int dataOff = sourceOffset + 1;
             int dataEnd = sourceOffset + sourceSize;
-            int z = 0;
+            int i = 0;
             // A vertexCount of 0 skips the loop and returns 0 without reading any block data.
-            while (z < vertexCount)
+            while (i < vertexCount)
             {
-                int blockCount = Math.Min(vertexBlockSize, vertexCount - z);
+                int blockCount = Math.Min(vertexBlockSize, vertexCount - i);
                 // The offset is threaded through each block; a negative value means the source ran
                 // out.
                 dataOff = DecodeVertexBlock(source, dataOff, dataEnd,
-                                             destination, z * vertexSize,
+                                             destination, i * vertexSize,
                                              blockCount, vertexSize, lastVertex);
                 if (dataOff < 0) return -2;
-                z += blockCount;
+                i += blockCount;
             }
             return 0;
         }
@@ -283,7 +283,7 @@ namespace Lannoro.GIS
                     }
                     else
                     {
-                        c = decodeIndex(source, ref dataOff, ref last);
+                        c = DecodeIndex(source, ref dataOff, ref last);
                         vertexFifo[vertexFifoOff] = c;
                         vertexFifoOff = (vertexFifoOff + 1) & 15;
                     }
@@ -368,9 +368,9 @@ namespace Lannoro.GIS
 
                     // Fields of 15 are replaced by explicitly coded indices after the FIFO reads,
                     // in a, b, c order, which is the order they appear in the data stream.
-                    if (fea == 15) a = decodeIndex(source, ref dataOff, ref last);
-                    if (feb == 15) b = decodeIndex(source, ref dataOff, ref last);
-                    if (fec == 15) c = decodeIndex(source, ref dataOff, ref last);
+                    if (fea == 15) a = DecodeIndex(source, ref dataOff, ref last);
+                    if (feb == 15) b = DecodeIndex(source, ref dataOff, ref last);
+                    if (fec == 15) c = DecodeIndex(source, ref dataOff, ref last);
 
                     destination[i] = a;
                     destination[i + 1] = b;
@@ -400,7 +400,7 @@ namespace Lannoro.GIS
         }
 
         // ── varint helpers ───────────────────────────────────────────────
-        private static uint decodeVByte(byte[] buffer, ref int offset)
+        private static uint DecodeVByte(byte[] buffer, ref int offset)
         {
             // Reads 7 bits per byte, low group first, for up to 5 bytes. 0xAC 0x02 gives 44 + (2
             // << 7) = 300.
@@ -419,9 +419,9 @@ namespace Lannoro.GIS
             return r;
         }
 
-        private static uint decodeIndex(byte[] buffer, ref int dataOffset, ref uint last)
+        private static uint DecodeIndex(byte[] buffer, ref int dataOffset, ref uint last)
         {
-            uint a = decodeVByte(buffer, ref dataOffset);
+            uint a = DecodeVByte(buffer, ref dataOffset);
             // Zigzag decoding: 1 becomes -1 and 2 becomes 1. The uint addition wraps, so negative
             // deltas step last downward.
             uint b = (a >> 1) ^ (uint)(-(int)(a & 1));
