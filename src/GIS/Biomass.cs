@@ -481,15 +481,14 @@ namespace Lannoro.GIS
                                    out grassVolume, out int validCount);
                 grassAGB = grassVolume * grassDensity;
 
-                string skipMsg2 = hasBoundary ? $" ({grassOutside} outside boundary)" : "";
-                info.Add($"Grass: {grassPtsScoped.Count}pts → {validCount} valid → {grassVolume:F0}m³ × {grassDensity:F2} = {grassAGB:F0}kg{skipMsg2}");
+                string skipMsg = hasBoundary ? $" ({grassOutside} outside boundary)" : "";
+                info.Add($"Grass: {grassPtsScoped.Count}pts → {validCount} valid → {grassVolume:F0}m³ × {grassDensity:F2} = {grassAGB:F0}kg{skipMsg}");
             }
 
             // ────────────────────────────────────────────────────────
             // Aggregate AGB + apply BGB
             // ────────────────────────────────────────────────────────
             double totalAGB = invTotalAGB + detTotalAGB + detShrubTotalAGB + grassAGB;
-            double totalWithGrass = totalAGB;
 
             double bgb = 0;
             if (includeRoots)
@@ -503,7 +502,7 @@ namespace Lannoro.GIS
                 info.Add($"BGB: (tree {bgTreeBiom:F0} + shrub {bgShrubBiom:F0} + grass {bgGrassBiom:F0}) × urban {urbanRootFactor:F2} = {bgb:F0}kg");
             }
 
-            double total = totalWithGrass + bgb;
+            double total = totalAGB + bgb;
             // Biomass × 0.47 gives carbon, and × 3.67 gives CO₂. Example: 1000 kg gives 1000 ×
             // 0.47 × 3.67, about 1725 kg CO₂.
             double co2 = total * 0.47 * 3.67;

@@ -263,25 +263,25 @@ namespace Lannoro.GIS
                     // A crown with zero area keeps its keep flag true and is never matched.
                     if (areaD <= 0) continue;
                     // The equal-area radius turns an irregular crown into a circle. For example, a
-                    // crown area of 12.57 m² gives rD = 2.0 m. areaDArea comes back equal to areaD
+                    // crown area of 12.57 m² gives rD = 2.0 m. circleAreaD comes back equal to areaD
                     // within rounding.
                     double rD = Math.Sqrt(areaD / Math.PI);
-                    double areaDArea = Math.PI * rD * rD;
-                    Point3d distPos = allTops[di];
+                    double circleAreaD = Math.PI * rD * rD;
+                    Point3d detPos = allTops[di];
 
                     for (int ii = 0; ii < nInv; ii++)
                     {
                         Point3d invPos = inventoryPos[ii];
-                        double dx = invPos.X - distPos.X;
-                        double dy = invPos.Y - distPos.Y;
+                        double dx = invPos.X - detPos.X;
+                        double dy = invPos.Y - detPos.Y;
                         // Distance is measured in plan only (XY). Z is ignored, so a crown top and
                         // a ground-level inventory point can still match.
                         double dist = Math.Sqrt(dx * dx + dy * dy);
                         double rI = invRadii[ii];
-                        double areaIArea = Math.PI * rI * rI;
+                        double circleAreaI = Math.PI * rI * rI;
 
                         double inter = CircleIntersectionArea(dist, rD, rI);
-                        double smaller = Math.Min(areaDArea, areaIArea);
+                        double smaller = Math.Min(circleAreaD, circleAreaI);
                         // The ratio is in [0, 1] because the intersection can never exceed the
                         // smaller circle. A crown that sits fully inside an inventory circle
                         // therefore gives 1.
@@ -612,15 +612,15 @@ namespace Lannoro.GIS
             }
 
             // Crown shape filter — per detected plant, then route
-            int minWatershedTrees = treeTops.Count;
+            int regionCount = treeTops.Count;
             var finalTops = new List<Point3d>();
             var finalHeights = new List<double>();
             int rejectedSmall = 0, rejectedElongated = 0;
 
-            for (int t = 0; t < minWatershedTrees; t++)
+            for (int t = 0; t < regionCount; t++)
             {
                 var ptsInPlant = new List<Point3d>();
-                int totalPts = 0;
+                int cellCount = 0;
                 double minX2 = double.MaxValue, minY2 = double.MaxValue;
                 double maxX2 = double.MinValue, maxY2 = double.MinValue;
 
@@ -629,7 +629,7 @@ namespace Lannoro.GIS
                 {
                     if (labels[i] == t)
                     {
-                        totalPts++;
+                        cellCount++;
                         int col = i % gridW;
                         int row = i / gridW;
                         double px = minX + (col + 0.5) * cellSize;
@@ -645,7 +645,7 @@ namespace Lannoro.GIS
                 }
 
                 // For example, 12 cells at a 0.5 m cell size give 12 × 0.25 = 3 m².
-                double area = totalPts * cellSize * cellSize;
+                double area = cellCount * cellSize * cellSize;
                 // Elongation is the ratio of the sides of the axis-aligned bounding box, with each
                 // side at least one cell. For example, 6 m × 2 m gives 3. A hedge running
                 // diagonally can still score close to 1.
