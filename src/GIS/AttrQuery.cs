@@ -32,7 +32,7 @@ namespace Lannoro.GIS
 
             // Named values live on the Field param directly.
             int idxField = p.AddIntegerParameter("Field", "Fld", "Choose one attribute field (dropdown populated from FN). If empty, defaults to 0.", GH_ParamAccess.item);
-            if (p.Param(idxField) is Param_Integer frm) frm.Optional = true;
+            if (p.Param(idxField) is Param_Integer fieldParam) fieldParam.Optional = true;
 
             p.AddTextParameter("Filter", "F",
                 "Optional filter on selected field values:\n" +
@@ -84,16 +84,16 @@ namespace Lannoro.GIS
 
             // Repopulate the Field dropdown values whenever FN changes. Signature
             // compare avoids clearing on every solve.
-            if (Params.Input.Count > 2 && Params.Input[2] is Param_Integer frm)
+            if (Params.Input.Count > 2 && Params.Input[2] is Param_Integer fieldParam)
             {
                 // The dropdown is rebuilt only when this joined list differs ordinally, so
                 // identical FN input keeps the user's named values untouched.
                 string sig = string.Join("|", fieldNames.ToArray());
                 if (!sig.Equals(_fnSignature, StringComparison.Ordinal))
                 {
-                    frm.ClearNamedValues();
+                    fieldParam.ClearNamedValues();
                     for (int fi = 0; fi < fieldNames.Count; fi++)
-                        frm.AddNamedValue(fieldNames[fi], fi);
+                        fieldParam.AddNamedValue(fieldNames[fi], fi);
                     _fnSignature = sig;
                 }
             }

@@ -732,8 +732,8 @@ namespace Lannoro.GIS
             double dx = (xmax - xmin) / N, dy = (ymax - ymin) / N;
             // The min and max are seeded with extremes, so the first sampled point always replaces
             // them.
-            double lo = double.MaxValue, la = double.MaxValue;
-            double hi = double.MinValue, ha = double.MinValue;
+            double lonMin = double.MaxValue, latMin = double.MaxValue;
+            double lonMax = double.MinValue, latMax = double.MinValue;
             // Sample bottom/top/left/right edges: 4 edges × (N+1) points = 4*(N+1)
             for (int i = 0; i <= N; i++)
             {
@@ -742,25 +742,25 @@ namespace Lannoro.GIS
                 for (int k = 0; k < 4; k++)
                 {
                     var p = toWgs.Transform(new double[] { xs[k], ys[k] });
-                    if (p[0] < lo) lo = p[0];
-                    if (p[1] < la) la = p[1];
-                    if (p[0] > hi) hi = p[0];
-                    if (p[1] > ha) ha = p[1];
+                    if (p[0] < lonMin) lonMin = p[0];
+                    if (p[1] < latMin) latMin = p[1];
+                    if (p[0] > lonMax) lonMax = p[0];
+                    if (p[1] > latMax) latMax = p[1];
                 }
             }
-            oLonMin = lo; oLatMin = la; oLonMax = hi; oLatMax = ha;
+            oLonMin = lonMin; oLatMin = latMin; oLonMax = lonMax; oLatMax = latMax;
         }
 
         private static bool PolylineTouchesBBox(List<Point3d> pts, double minX, double minY, double maxX, double maxY)
         {
             // Compute polyline AABB and test overlap with the bbox
-            var pcEnum = new BoundingBox(pts);
+            var box = new BoundingBox(pts);
             // An empty point list gives an invalid box and is treated as outside.
-            if (!pcEnum.IsValid) return false;
+            if (!box.IsValid) return false;
             // Only the polyline's bounding box is tested. A diagonal way whose box overlaps the
             // bbox passes even if the line itself stays outside.
-            if (pcEnum.Max.X < minX || pcEnum.Min.X > maxX ||
-                pcEnum.Max.Y < minY || pcEnum.Min.Y > maxY) return false;
+            if (box.Max.X < minX || box.Min.X > maxX ||
+                box.Max.Y < minY || box.Min.Y > maxY) return false;
             return true;
         }
 

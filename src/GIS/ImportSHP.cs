@@ -89,20 +89,20 @@ namespace Lannoro.GIS
                 "11 Cadastre sections (feuille — IGN's section-level subdivision)\n\n" +
                 "Ignored when File input has a valid local .shp path (auto-switch to local).",
                 GH_ParamAccess.item, 0);
-            var paramBase = p[iCat] as Grasshopper.Kernel.Parameters.Param_Integer;
-            if (paramBase != null) {
-                paramBase.AddNamedValue("Buildings", 0);
-                paramBase.AddNamedValue("Roads", 1);
-                paramBase.AddNamedValue("Water (line)", 2);
-                paramBase.AddNamedValue("Water (surface)", 3);
-                paramBase.AddNamedValue("Vegetation", 4);
-                paramBase.AddNamedValue("Hedges", 5);
-                paramBase.AddNamedValue("Sports", 6);
-                paramBase.AddNamedValue("Railways", 7);
-                paramBase.AddNamedValue("Amenities", 8);
-                paramBase.AddNamedValue("Transport", 9);
-                paramBase.AddNamedValue("Cadastre parcels", 10);
-                paramBase.AddNamedValue("Cadastre sections", 11);
+            var catParam = p[iCat] as Grasshopper.Kernel.Parameters.Param_Integer;
+            if (catParam != null) {
+                catParam.AddNamedValue("Buildings", 0);
+                catParam.AddNamedValue("Roads", 1);
+                catParam.AddNamedValue("Water (line)", 2);
+                catParam.AddNamedValue("Water (surface)", 3);
+                catParam.AddNamedValue("Vegetation", 4);
+                catParam.AddNamedValue("Hedges", 5);
+                catParam.AddNamedValue("Sports", 6);
+                catParam.AddNamedValue("Railways", 7);
+                catParam.AddNamedValue("Amenities", 8);
+                catParam.AddNamedValue("Transport", 9);
+                catParam.AddNamedValue("Cadastre parcels", 10);
+                catParam.AddNamedValue("Cadastre sections", 11);
             }
             p.AddTextParameter("BBox", "B",
                 "Bounding box: 'xmin,ymin,xmax,ymax' in Lambert-93.\n" +
