@@ -427,30 +427,30 @@ namespace Lannoro.GIS
                 // 3. Compute UVs
                 // Mesh is in local coords relative to the origin.
                 // Convert back to absolute L93 by adding origin back.
-                double crop_l93_width = bboxMaxX - bboxMinX;
-                double crop_l93_height = bboxMaxY - bboxMinY;
+                double bboxWidth = bboxMaxX - bboxMinX;
+                double bboxHeight = bboxMaxY - bboxMinY;
 
                 // BBox in local coords
-                double filterMinX = bboxMinX - originX;
-                double filterMinY = bboxMinY - originY;
-                double filterMaxX = bboxMaxX - originX;
-                double filterMaxY = bboxMaxY - originY;
+                double localMinX = bboxMinX - originX;
+                double localMinY = bboxMinY - originY;
+                double localMaxX = bboxMaxX - originX;
+                double localMaxY = bboxMaxY - originY;
 
                 if (mesh == null)
                 {
                     // No input mesh — create a flat surface over the BBox
                     var plane = new PlaneSurface(
-                        new Plane(new Point3d(filterMinX, filterMinY, 0), Vector3d.ZAxis),
-                        new Interval(0, filterMaxX - filterMinX),
-                        new Interval(0, filterMaxY - filterMinY));
+                        new Plane(new Point3d(localMinX, localMinY, 0), Vector3d.ZAxis),
+                        new Interval(0, localMaxX - localMinX),
+                        new Interval(0, localMaxY - localMinY));
                     result.OutputGeom = plane.ToBrep();
 
                     // Still need a mesh for UV coords
                     mesh = new Mesh();
-                    mesh.Vertices.Add(filterMinX, filterMinY, 0);
-                    mesh.Vertices.Add(filterMaxX, filterMinY, 0);
-                    mesh.Vertices.Add(filterMaxX, filterMaxY, 0);
-                    mesh.Vertices.Add(filterMinX, filterMaxY, 0);
+                    mesh.Vertices.Add(localMinX, localMinY, 0);
+                    mesh.Vertices.Add(localMaxX, localMinY, 0);
+                    mesh.Vertices.Add(localMaxX, localMaxY, 0);
+                    mesh.Vertices.Add(localMinX, localMaxY, 0);
                     mesh.Faces.AddFace(0, 1, 2, 3);
                     mesh.Normals.ComputeNormals();
                     mesh.Compact();
@@ -471,8 +471,8 @@ namespace Lannoro.GIS
                     // get absolute Lambert-93 values.
                     double absX = pt.X + originX;
                     double absY = pt.Y + originY;
-                    double u = (absX - bboxMinX) / crop_l93_width;
-                    double vCoord = (absY - bboxMinY) / crop_l93_height;
+                    double u = (absX - bboxMinX) / bboxWidth;
+                    double vCoord = (absY - bboxMinY) / bboxHeight;
                     mesh.TextureCoordinates.Add(u, vCoord);
                 }
                 result.TexturedMesh = mesh;
