@@ -387,13 +387,11 @@ namespace Lannoro.Plants
 
             // The geometry and attributes arrays are parallel, so index 0 is the trunk and index 1
             // is the crown. Their base point is the origin, which the insert transforms rely on.
-            var defIndex = doc.InstanceDefinitions.Add(
+            return doc.InstanceDefinitions.Add(
                 blockName,
                 (rec.Scientific ?? speciesId) + " (Lannoro PlantDB)",
                 Point3d.Origin,
                 geometry, attributes);
-
-            return defIndex;
         }
 
         /// <summary>
@@ -557,9 +555,9 @@ namespace Lannoro.Plants
                 1.0, 1.0, flattenZ / radius);
             topSphere.Transform(scaleXform);
             var combined = new Mesh();
-            var meshAttempt = Mesh.CreateFromBrep(cylBrep,
+            var cylMeshes = Mesh.CreateFromBrep(cylBrep,
                 new MeshingParameters(0, radius * 0.1) { MinimumEdgeLength = radius * 0.15 });
-            foreach (var sub in meshAttempt) combined.Append(sub);
+            foreach (var sub in cylMeshes) combined.Append(sub);
             var result = new Mesh();
             result.Append(combined);
             result.Append(topSphere);

@@ -84,7 +84,7 @@ namespace Lannoro.Plants
             var pivot = Attributes.Pivot;
             // All chips share one left column 85 px left of the component pivot; each chip then
             // shifts further left by its own offset so wider chips end at the same place.
-            float leftColumnX = pivot.X + (-1.0f * 85f);
+            float leftColumnX = pivot.X - 85f;
 
             // InputIndex must match the registration order in RegisterInputParams: 0 Lifeform, 1
             // Foliage, 4 FlowerMonth.

@@ -355,11 +355,11 @@ namespace Lannoro.Plants
             var sphere = new Sphere(capCenter, radius);
             var capMesh = Mesh.CreateFromSphere(sphere, detail, detail / 2);
             // Flatten the cap vertically
-            double bottomOffset = crownHeight * 0.15;
+            double capHeight = crownHeight * 0.15;
             // The vertical scale is chosen so the cap's top reaches crownBase + crownHeight. For
             // example, a 10 m crown with a 1 m radius gives a 1.5 m cap height. The lower half of
             // the cap is scaled the same way and dips into the cylinder.
-            var flatten = Transform.Scale(new Plane(capCenter, Vector3d.ZAxis), 1.0, 1.0, bottomOffset / radius);
+            var flatten = Transform.Scale(new Plane(capCenter, Vector3d.ZAxis), 1.0, 1.0, capHeight / radius);
             capMesh.Transform(flatten);
             // Combine
             var combinedMesh = new Mesh();
