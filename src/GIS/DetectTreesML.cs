@@ -95,7 +95,7 @@ namespace Lannoro.GIS
         private static MLResult Compute(string imagePath, string modelPath, string bboxText, string originText, double confThresh)
         {
             var result = new MLResult();
-            var sb = new List<string>();
+            var log = new List<string>();
             var sw = Stopwatch.StartNew();
 
             try
@@ -119,16 +119,16 @@ namespace Lannoro.GIS
                 // image divides by zero.
                 double pixelSizeX = (bboxXMax - bboxXMin) / imgW;
                 double pixelSizeY = (bboxYMax - bboxYMin) / imgH;
-                sb.Add($"BBox: ({bboxXMin},{bboxYMin})-({bboxXMax},{bboxYMax}), pxX={pixelSizeX:F3}m pxY={pixelSizeY:F3}m");
+                log.Add($"BBox: ({bboxXMin},{bboxYMin})-({bboxXMax},{bboxYMax}), pxX={pixelSizeX:F3}m pxY={pixelSizeY:F3}m");
 
                 // With no parsable origin the bbox lower-left corner is used, so the tree at that
                 // corner lands at (0,0).
                 double originX = bboxXMin, originY = bboxYMin;
                 if (ParseHelper.TryParseOrigin(originText, out double ox, out double oy)) { originX = ox; originY = oy; }
-                sb.Add($"Origin: ({originX},{originY})");
+                log.Add($"Origin: ({originX},{originY})");
 
                 // Run inference over the whole image, in tiles of the model's input size
-                var allDet = YoloInference.Detect(imagePath, modelPath, confThresh, 0.45, -1, sb);
+                var allDet = YoloInference.Detect(imagePath, modelPath, confThresh, 0.45, -1, log);
 
                 // Convert to world coords
                 YoloInference.GeoReference(allDet, bboxXMin, bboxYMin, imgH, pixelSizeX, pixelSizeY);
@@ -160,11 +160,11 @@ namespace Lannoro.GIS
                 sw.Stop();
                 // The summary line is inserted at the top after timing stops, so the elapsed time
                 // covers parsing, inference and geometry.
-                sb.Insert(0, $"DetectTreesML: {result.Count} trees in {sw.ElapsedMilliseconds}ms");
+                log.Insert(0, $"DetectTreesML: {result.Count} trees in {sw.ElapsedMilliseconds}ms");
             }
-            catch (Exception ex) { sb.Add($"ERROR: {ex.Message}"); result.Error = ex.Message; }
+            catch (Exception ex) { log.Add($"ERROR: {ex.Message}"); result.Error = ex.Message; }
 
-            result.Debug = string.Join("\n", sb);
+            result.Debug = string.Join("\n", log);
             return result;
         }
 

@@ -5,7 +5,7 @@ namespace Lannoro.Shared
 
     /// <summary>
     /// Shared CRS transform instances. Initialized once — avoids re-creating
-    /// CoordinateTransformationFactory on every component solve (major perf bug).
+    /// CoordinateTransformationFactory on every component solve.
     /// </summary>
     public static class CrsConstants
     {
