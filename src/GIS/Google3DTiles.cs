@@ -534,7 +534,7 @@ namespace Lannoro.GIS
 
         /// <summary>
         /// Treats index row*4+col as column col of row "row" of a row-major matrix, which is the
-        /// same as computing b·a on column-major arrays; callers pass (parent, child) and
+        /// same as computing a·b on column-major arrays; callers pass (parent, child) and
         /// TransformPoint reads the result as column-major, so swapping the arguments changes the
         /// composed order.
         /// </summary>
@@ -586,14 +586,13 @@ namespace Lannoro.GIS
         {
             double lon = Math.Atan2(y, x);
             double p = Math.Sqrt(x * x + y * y);
-            double b = WGS84_A * (1.0 - WGS84_F);
-            double ep2 = (WGS84_A * WGS84_A - b * b) / (b * b);
+            double ep2 = (WGS84_A * WGS84_A - WGS84_B * WGS84_B) / (WGS84_B * WGS84_B);
             // Bowring's starting latitude from the parametric angle, refined by the fixed loop
             // below.
-            double theta = Math.Atan2(z * WGS84_A, p * b);
+            double theta = Math.Atan2(z * WGS84_A, p * WGS84_B);
             double sinT = Math.Sin(theta), cosT = Math.Cos(theta);
             double lat = Math.Atan2(
-                z + ep2 * b * sinT * sinT * sinT,
+                z + ep2 * WGS84_B * sinT * sinT * sinT,
                 p - WGS84_E2 * WGS84_A * cosT * cosT * cosT);
 
             // Refine latitude iteratively
@@ -608,7 +607,7 @@ namespace Lannoro.GIS
             double N2 = WGS84_A / Math.Sqrt(1.0 - WGS84_E2 * sinLat2 * sinLat2);
             // p/cos(lat) − N is undefined at the poles, so there the height is taken from |z| less
             // the semi-minor axis.
-            alt = Math.Abs(cosLat2) > 1e-10 ? p / cosLat2 - N2 : Math.Abs(z) - b;
+            alt = Math.Abs(cosLat2) > 1e-10 ? p / cosLat2 - N2 : Math.Abs(z) - WGS84_B;
 
             latDeg = lat * 180.0 / Math.PI;
             lonDeg = lon * 180.0 / Math.PI;
@@ -1204,9 +1203,6 @@ namespace Lannoro.GIS
         // ---- WGS84 constants ----
         private const double WGS84_A = 6378137.0;           // semi-major axis (m)
         private const double WGS84_F = 1.0 / 298.257223563; // flattening
-        /// <summary>
-        /// Not referenced; EcefToWgs84 recomputes the same value locally.
-        /// </summary>
         private const double WGS84_B = WGS84_A * (1.0 - WGS84_F); // semi-minor axis
         private const double WGS84_E2 = 2 * WGS84_F - WGS84_F * WGS84_F; // eccentricity squared
     }
